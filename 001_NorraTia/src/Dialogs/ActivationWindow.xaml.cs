@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using NorraTia.App.Infrastructure;
-using NorraTia.Core;
 
 namespace NorraTia.App.Dialogs
 {

@@ -6,7 +6,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using NorraTia.App.Dialogs;
-using NorraTia.Core;
 
 namespace NorraTia.App.Infrastructure
 {

@@ -1,5 +1,4 @@
 using System;
-using NorraTia.Core;
 using Microsoft.Win32;
 using System.Windows;
 

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using NorraTia.App.Dialogs;
-using NorraTia.Core;
 
 namespace NorraTia.App.Infrastructure
 {

@@ -121,9 +121,9 @@ namespace NorraTia.App.Views
  }
 
  /// <summary>Adds a one-button tile to the current view's panel.</summary>
- protected static ActionTile AddTile(System.Windows.Controls.Panel host, string icon, string title, string description, Action onClick, double width = 268)
+ protected static ActionTile AddTile(System.Windows.Controls.Panel host, string glyph, string title, string detail, Action action, double width = 268)
  {
- ActionTile tile = ActionTile.Create(icon, title, description, onClick);
+ ActionTile tile = ActionTile.Create(glyph, title, detail, action);
  tile.Width = width;
  tile.Margin = new System.Windows.Thickness(0, 0, 10, 10);
  host.Children.Add(tile);

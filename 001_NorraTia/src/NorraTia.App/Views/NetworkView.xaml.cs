@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using NorraTia.App.Controls;
 using NorraTia.App.Infrastructure;
-using NorraTia.App.Services;
 using NorraTia.Services;
 
 namespace NorraTia.App.Views;

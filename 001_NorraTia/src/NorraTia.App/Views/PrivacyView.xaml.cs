@@ -1,7 +1,6 @@
 using System.Windows;
 using NorraTia.App.Controls;
 using NorraTia.App.Infrastructure;
-using NorraTia.App.Services;
 using NorraTia.Services;
 
 namespace NorraTia.App.Views;

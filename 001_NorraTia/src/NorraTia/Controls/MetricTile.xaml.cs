@@ -3,7 +3,7 @@ using NorraTia.App.Infrastructure;
 
 namespace NorraTia.App.Controls
 {
-    public enum MetricState { Neutral, Good, Warning, Bad }
+    public enum MetricState { Neutral, Good, Warning, Bad, Warn = Warning, Danger = Bad }
 
     public partial class MetricTile
     {

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using NorraTia.App.Dialogs;
 using NorraTia.App.Infrastructure;
-using NorraTia.App.Services;
 
 namespace NorraTia.App.Views;
 

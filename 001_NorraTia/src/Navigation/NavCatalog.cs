@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using NorraTia.App.Views;
+
+namespace NorraTia.App.Navigation;
+
+/// <summary>One screen of the main window: its id, its glyph in IconFont, its name and what it opens.</summary>
+public sealed record NavEntry(string Id, string Icon, string Title, string Description, Func<FrameworkElement> Create);
+
+/// <summary>Every screen the main window can show, in the order of its navigation list.</summary>
+public static class NavCatalog
+{
+    public static IReadOnlyList<NavEntry> All { get; } = new List<NavEntry>
+    {
+        new("default-programs", "\uE7AC", "Default programs", "Snapshot and restore which programs open your media files and web links.", () => new DefaultProgramsView()),
+    };
+
+    /// <summary>The entry with this id, or null when there is none.</summary>
+    public static NavEntry? Find(string id) =>
+        All.FirstOrDefault(e => string.Equals(e.Id, id, StringComparison.OrdinalIgnoreCase));
+}
