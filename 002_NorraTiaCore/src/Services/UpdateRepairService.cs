@@ -1,6 +1,6 @@
 namespace NorraTia.Services;
 
-using App.Resources;
+using global::App.Resources;
 using Microsoft.Win32;
 using System.IO;
 using System.ServiceProcess;

@@ -1,6 +1,6 @@
 namespace NorraTia.Services;
 
-using App.Resources;
+using global::App.Resources;
 
 public sealed class VirusTotalResult
 {
