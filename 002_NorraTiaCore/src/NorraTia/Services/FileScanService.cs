@@ -7,6 +7,24 @@ using System.Threading;
 
 namespace NorraTia.Services;
 
+/// <summary>A folder with the size of everything under it.</summary>
+public sealed class FolderUsage
+{
+    public string Path { get; set; } = "";
+    public string Name { get; set; } = "";
+    public long Size { get; set; }
+    public bool HasChildren { get; set; }
+}
+
+/// <summary>A file found by a size scan.</summary>
+public sealed class LargeFile
+{
+    public string Path { get; set; } = "";
+    public string Name { get; set; } = "";
+    public long Size { get; set; }
+    public DateTime Modified { get; set; }
+}
+
 public sealed class DuplicateGroup
 {
     public string Hash { get; set; }
@@ -68,6 +86,7 @@ public static class FileScanService
                 });
             }
         }
+        catch (OperationCanceledException) { throw; }
         catch { }
         folders.Sort((a, b) => b.Size.CompareTo(a.Size));
         return folders;
