@@ -14,6 +14,12 @@ public static class NavCatalog
 {
     public static IReadOnlyList<NavEntry> All { get; } = new List<NavEntry>
     {
+        new("disk-space", "\uEDA2", "Disk space", "See which folders and files take up the most room on each drive.", () => new DiskSpaceView()),
+        new("junk-cleaner", "\uE74D", "Junk cleaner", "Find and delete temporary files, update leftovers, crash dumps and caches.", () => new JunkCleanerView()),
+        new("browser-cleaner", "\uE774", "Browser cleaner", "Clear caches, cookies and history from the browsers you use.", () => new BrowserCleanerView()),
+        new("disk-optimizer", "\uEC4A", "Disk optimizer", "Analyze fragmentation, TRIM solid-state drives and defragment hard disks.", () => new DiskOptimizerView()),
+        new("fast-find", "\uE721", "Fast find", "Find any file or folder on your drives by name, as you type.", () => new FastFindView()),
+        new("file-shredder", "\uE75C", "File shredder", "Overwrite files before deleting them so they cannot be recovered.", () => new FileShredderView()),
         new("default-programs", "\uE7AC", "Default programs", "Snapshot and restore which programs open your media files and web links.", () => new DefaultProgramsView()),
     };
 

@@ -102,7 +102,7 @@ public partial class BrowserCleanerView : SectionView
             return;
         }
 
-        var loseSessions = kinds.Any(k => k.Id is "cookies" or "history" or "sessions" or "formdata");
+        var loseSessions = kinds.Any(k => k.Id is "Cookies" or "History" or "Storage");
         var question = "Clear " + string.Join(", ", kinds.Select(k => k.Name.ToLowerInvariant())) +
                        " from " + Infrastructure.Format.Count(profiles.Count, "browser profile") + "?";
         if (loseSessions)
