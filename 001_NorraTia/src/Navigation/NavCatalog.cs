@@ -14,6 +14,8 @@ public static class NavCatalog
 {
     public static IReadOnlyList<NavEntry> All { get; } = new List<NavEntry>
     {
+        new("hardware", "\uE950", "Hardware", "Processor, memory, drives, graphics and network adapters, with each drive's SMART health.", () => new HardwareView()),
+        new("battery", "\uE83F", "Battery and power", "Battery wear, power plans, fast startup, hibernation and Windows' power reports.", () => new BatteryView()),
         new("default-programs", "\uE7AC", "Default programs", "Snapshot and restore which programs open your media files and web links.", () => new DefaultProgramsView()),
     };
 

@@ -15,7 +15,7 @@ public static class HtmlReport
         "th{background:#f3f4f6;font-weight:600}" +
         "dl.facts{display:grid;grid-template-columns:max-content 1fr;gap:4px 16px;font-size:13px}" +
         "dl.facts dt{color:#6b7280}dl.facts dd{margin:0}" +
-        ".bad{color:#b91c1c}";
+        ".ok{color:#15803d}.warn{color:#b45309}.bad{color:#b91c1c}";
 
     public static string Escape(string? text) => WebUtility.HtmlEncode(text ?? "");
 

@@ -172,8 +172,9 @@ namespace NorraTia.Services
             var output = ProcessRunner.RunAndCapture("powercfg.exe", "/a", 15000);
             if (output == null) return false;
             // "Hibernate" listed under "available sleep states" means it is on.
-            return output.IndexOf("Hibernate", StringComparison.OrdinalIgnoreCase) >= 0
-                   && output.IndexOf("not available", StringComparison.OrdinalIgnoreCase) < 0;
+            int hibernate = output.IndexOf("Hibernate", StringComparison.OrdinalIgnoreCase);
+            int notAvailable = output.IndexOf("not available", StringComparison.OrdinalIgnoreCase);
+            return hibernate >= 0 && (notAvailable < 0 || hibernate < notAvailable);
         }
 
         public static void SetHibernate(bool enabled, Action<string> log)
