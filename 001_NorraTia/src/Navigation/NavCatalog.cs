@@ -14,7 +14,9 @@ public static class NavCatalog
 {
     public static IReadOnlyList<NavEntry> All { get; } = new List<NavEntry>
     {
+        new("hardware", "\uE950", "Hardware", "Processor, memory, drives, graphics and network adapters, with each drive's SMART health.", () => new HardwareView()),
         new("disk-space", "\uEDA2", "Disk space", "See which folders and files take up the most room on each drive.", () => new DiskSpaceView()),
+        new("battery", "\uE83F", "Battery and power", "Battery wear, power plans, fast startup, hibernation and Windows' power reports.", () => new BatteryView()),
         new("junk-cleaner", "\uE74D", "Junk cleaner", "Find and delete temporary files, update leftovers, crash dumps and caches.", () => new JunkCleanerView()),
         new("browser-cleaner", "\uE774", "Browser cleaner", "Clear caches, cookies and history from the browsers you use.", () => new BrowserCleanerView()),
         new("disk-optimizer", "\uEC4A", "Disk optimizer", "Analyze fragmentation, TRIM solid-state drives and defragment hard disks.", () => new DiskOptimizerView()),
