@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace NorraTia;
 
@@ -33,7 +34,9 @@ public static class ProcessRunner
     public static string CapturePowerShell(string script, int timeout = DefaultTimeoutMs)
         => RunAndCapture("powershell.exe", PowerShellArgs + Quote(script), timeout);
 
-    private static string Quote(string script) => "\"" + script.Replace("\"", "\\\"") + "\"";
+    /// <summary>One command-line argument: quotes escaped, and backslashes doubled where they precede a quote.</summary>
+    private static string Quote(string script) =>
+        "\"" + Regex.Replace(script, @"(\\*)(""|\z)", m => m.Groups[1].Value + m.Groups[1].Value + (m.Groups[2].Length > 0 ? "\\\"" : "")) + "\"";
 
     private static int Execute(string fileName, string arguments, Action<string> log, int timeoutMs, out string output)
     {
@@ -58,8 +61,11 @@ public static class ProcessRunner
             {
                 if (e.Data == null) return;
                 string line = e.Data.Replace("\0", "").TrimEnd();
-                lock (text) text.AppendLine(line);
-                if (line.Length > 0) log(line);
+                lock (text)
+                {
+                    text.AppendLine(line);
+                    if (line.Length > 0) log(line); // one line at a time: stdout and stderr arrive on two threads
+                }
             };
             process.OutputDataReceived += onLine;
             process.ErrorDataReceived += onLine;

@@ -42,7 +42,7 @@ public static class RegistryBackup
     public static RepairResult CreateRestorePoint(string description, Action<string> log)
     {
         log("Creating a restore point: " + description);
-        string script = "Enable-ComputerRestore -Drive $env:SystemDrive -ErrorAction SilentlyContinue; " +
+        string script = "Enable-ComputerRestore -Drive \"$env:SystemDrive\\\" -ErrorAction SilentlyContinue; " +
                         "Checkpoint-Computer -Description '" + description.Replace("'", "''") + "' -RestorePointType MODIFY_SETTINGS -ErrorAction Stop";
         int code = ProcessRunner.RunPowerShell(script, log, 300000);
         return new RepairResult

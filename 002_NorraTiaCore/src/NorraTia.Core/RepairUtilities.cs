@@ -10,7 +10,7 @@ public static class RepairUtilities
     private static string SystemDrive() => Environment.GetEnvironmentVariable("SystemDrive") ?? "C:";
 
     private static RepairResult Done(string message) => new RepairResult { Success = true, Message = message };
-    private static RepairResult Skipped(string message) => new RepairResult { Success = true, Skipped = true, Message = message };
+    private static RepairResult Skipped(string message) => new RepairResult { Skipped = true, Message = message }; // the screen reads Success before Skipped
     private static RepairResult FromExitCode(int code, string done, string failed) =>
         new RepairResult { Success = code == 0, Message = code == 0 ? done : failed + " (exit code " + code + ")" };
 
