@@ -15,6 +15,8 @@ public static class NavCatalog
     public static IReadOnlyList<NavEntry> All { get; } = new List<NavEntry>
     {
         new("default-programs", "\uE7AC", "Default programs", "Snapshot and restore which programs open your media files and web links.", () => new DefaultProgramsView()),
+        new("repair-tools", "\uE90F", "Repair tools", "One-step fixes for disk, network, security and system files, with a restore point first.", () => new RepairToolsView()),
+        new("scheduled-maintenance", "\uE823", "Scheduled maintenance", "Let NorraTia tidy up on its own, daily or weekly, and see how the last runs went.", () => new ScheduledMaintenanceView()),
     };
 
     /// <summary>The entry with this id, or null when there is none.</summary>

@@ -16,7 +16,7 @@ namespace NorraTia.App.Views
  InitializeComponent();
 
  for (int hour = 0; hour < 24; hour++)
- HourBox.Items.Add(new ComboBoxItem { Content = new DateTime(2000, 1, 1, hour, 0, 0).ToString("HH:mm") });
+ HourBox.Items.Add(new ComboBoxItem { Content = new DateTime(2000, 1, 1, hour, 0, 0).ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture) });
  HourBox.SelectedIndex = 3;
 
  BuildTasks();
@@ -38,10 +38,10 @@ namespace NorraTia.App.Views
  TaskList.SetItems(MaintenanceRunner.AvailableTasks, task => new CheckItem
  {
   Group = "Maintenance tasks",
-  Name = task.Name,
-  Description = task.Description,
+  Name = task.Title,
+  Description = task.Group,
   Tag = task.Id,
-  IsChecked = enabled.Count > 0 ? enabled.Contains(task.Id) : task.Default
+  IsChecked = enabled.Count > 0 ? enabled.Contains(task.Id) : task.EnabledDefault
  });
 
  TaskList.SelectionChanged += (s, e) => SaveSelection();
@@ -106,7 +106,7 @@ namespace NorraTia.App.Views
  string day = frequency.Equals("Weekly", StringComparison.OrdinalIgnoreCase) ? "SUN" : null;
 
  Log.WriteHeading("Registering the scheduled task");
- MaintenanceRunner.RegisterSchedule(frequency, day, time, startAtLogon: false, runElevated: true, logger: Log.Sink);
+ MaintenanceRunner.RegisterSchedule(frequency, day, time, acOnly: false, runMissed: true, log: Log.Sink);
  RefreshSchedule();
  }
 
