@@ -23,6 +23,8 @@ public static class NavCatalog
         new("fast-find", "\uE721", "Fast find", "Find any file or folder on your drives by name, as you type.", () => new FastFindView()),
         new("file-shredder", "\uE75C", "File shredder", "Overwrite files before deleting them so they cannot be recovered.", () => new FileShredderView()),
         new("default-programs", "\uE7AC", "Default programs", "Snapshot and restore which programs open your media files and web links.", () => new DefaultProgramsView()),
+        new("repair-tools", "\uE90F", "Repair tools", "One-step fixes for disk, network, security and system files, with a restore point first.", () => new RepairToolsView()),
+        new("scheduled-maintenance", "\uE823", "Scheduled maintenance", "Let NorraTia tidy up on its own, daily or weekly, and see how the last runs went.", () => new ScheduledMaintenanceView()),
     };
 
     /// <summary>The entry with this id, or null when there is none.</summary>
