@@ -57,7 +57,8 @@ public static class PerformanceService
                 RegistryHelper.Write(tweak.RegistryRoot, tweak.RegistryPath, tweak.ValueName, tweak.DefaultValue);
                 break;
             case "Service":
-                ProcessRunner.Run("sc.exe", $"config \"{tweak.ServiceName}\" start= auto", log);
+                var start = Convert.ToString(tweak.DefaultValue)?.ToLowerInvariant() switch { "manual" => "demand", "disabled" => "disabled", _ => "auto" };
+                ProcessRunner.Run("sc.exe", $"config \"{tweak.ServiceName}\" start= {start}", log);
                 break;
             case "Power":
                 if (!string.IsNullOrEmpty(tweak.RevertCommand)) ProcessRunner.Run("cmd.exe", "/c " + tweak.RevertCommand, log);

@@ -22,7 +22,7 @@ namespace NorraTia.Services
 
         public static string FullPath(string root, string subPath)
         {
-            var r = (root ?? "").ToUpperInvariant() == "HKEY_LOCAL_MACHINE" ? "HKEY_LOCAL_MACHINE" : "HKEY_CURRENT_USER";
+            var r = (root ?? "").ToUpperInvariant() is "HKEY_LOCAL_MACHINE" or "HKLM" ? "HKEY_LOCAL_MACHINE" : "HKEY_CURRENT_USER";
             return r + "\\" + subPath;
         }
 
