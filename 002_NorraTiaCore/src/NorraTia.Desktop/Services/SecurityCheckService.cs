@@ -1,5 +1,12 @@
 namespace NorraTia.Services
 {
+    public enum SecurityLevel
+    {
+        Good,
+        Warning,
+        Bad
+    }
+
     public sealed class SecurityCheck
     {
         public string Name { get; set; }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Windows;
 using NorraTia.App.Controls;
 using NorraTia.App.Infrastructure;
