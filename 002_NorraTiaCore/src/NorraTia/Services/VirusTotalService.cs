@@ -57,7 +57,7 @@ public static class VirusTotalService
     /// Looks up the verdict for a file by hash. Returns Found = false when
     /// VirusTotal has never analysed the file (canonical::NotFoundError).
     /// </summary>
-    public static async Task<VirusTotalResult> LookupAsync(string path, CancellationToken token)
+    public static async Task<VirusTotalResult> LookupAsync(string path, CancellationToken token = default)
     {
         var result = new VirusTotalResult { FilePath = path };
         var key = VirusTotalKeyStore.Read();
@@ -314,7 +314,7 @@ public static class VirusTotalService
         }
         // Second pass over category/result pairs: adds those whose engine isn't listed yet.
         foreach (Match m3 in Regex.Matches(json,
-            @"""category""\s*:\s*""(?<category>malicious|suspicious)""[^{}]*?""result""\s*:\s*""(?<threat>[^""]*)"""))
+            @"""category""\s*:\s*""(?<category>malicious|suspicious)""[^{}]*?""engine_name""\s*:\s*""(?<engine>[^""]+)""[^{}]*?""result""\s*:\s*""(?<threat>[^""]*)"""))
         {
             var engine = m3.Groups["engine"].Value;
             if (!result.Detections.Any(d => d.Item1 == engine))
