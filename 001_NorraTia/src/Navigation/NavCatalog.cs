@@ -14,6 +14,7 @@ public static class NavCatalog
 {
     public static IReadOnlyList<NavEntry> All { get; } = new List<NavEntry>
     {
+        new("security", "\uEA18", "Security", "Check activation, firewall, antivirus, UAC, Secure Boot and BitLocker, and see what listens on the network.", () => new SecurityView()),
         new("hardware", "\uE950", "Hardware", "Processor, memory, drives, graphics and network adapters, with each drive's SMART health.", () => new HardwareView()),
         new("disk-space", "\uEDA2", "Disk space", "See which folders and files take up the most room on each drive.", () => new DiskSpaceView()),
         new("battery", "\uE83F", "Battery and power", "Battery wear, power plans, fast startup, hibernation and Windows' power reports.", () => new BatteryView()),
@@ -25,6 +26,10 @@ public static class NavCatalog
         new("default-programs", "\uE7AC", "Default programs", "Snapshot and restore which programs open your media files and web links.", () => new DefaultProgramsView()),
         new("repair-tools", "\uE90F", "Repair tools", "One-step fixes for disk, network, security and system files, with a restore point first.", () => new RepairToolsView()),
         new("scheduled-maintenance", "\uE823", "Scheduled maintenance", "Let NorraTia tidy up on its own, daily or weekly, and see how the last runs went.", () => new ScheduledMaintenanceView()),
+        new("performance", "\uEC4A", "Performance", "Turn off visual effects, background services and throttling that slow Windows down.", () => new PerformanceView()),
+        new("privacy", "\uE72E", "Privacy", "Switch off telemetry, the advertising ID and the other ways Windows reports on you.", () => new PrivacyView()),
+        new("checksum", "\uE928", "Checksums", "Work out CRC32, MD5 and SHA checksums and check a download against the published one.", () => new ChecksumView()),
+        new("virustotal", "\uEBE8", "VirusTotal", "Ask VirusTotal what dozens of antivirus engines make of a file.", () => new VirusTotalView()),
     };
 
     /// <summary>The entry with this id, or null when there is none.</summary>
