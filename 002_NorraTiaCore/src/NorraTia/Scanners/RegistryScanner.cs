@@ -189,7 +189,7 @@ namespace NorraTia
             if (string.IsNullOrEmpty(progId)) return null;
             string trimmed = progId.Trim();
             trimmed = System.Environment.ExpandEnvironmentVariables(trimmed);
-            trimmed = trimmed.Trim('"');
+            trimmed = ExtractExecutablePath(trimmed);
             if (File.Exists(trimmed)) return trimmed;
             int space = trimmed.IndexOf(' ');
             if (space > 0)
