@@ -29,6 +29,7 @@ public sealed class Settings
     public bool CheckForUpdates { get; set; } = true;
     public DateTime LastUpdateCheckUtc { get; set; }
     public string? SkippedUpdateVersion { get; set; }
+    public string? AcceptedEulaVersion { get; set; }
 
     private static Settings Load()
     {

@@ -15,6 +15,7 @@ public static class NavCatalog
     public static IReadOnlyList<NavEntry> All { get; } = new List<NavEntry>
     {
         new("default-programs", "\uE7AC", "Default programs", "Snapshot and restore which programs open your media files and web links.", () => new DefaultProgramsView()),
+        new("settings", "\uE713", "Settings", "Theme, start-up, license, updates and where NorraTia keeps its files.", () => new SettingsView()),
     };
 
     /// <summary>The entry with this id, or null when there is none.</summary>

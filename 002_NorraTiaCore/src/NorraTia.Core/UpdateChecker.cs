@@ -76,7 +76,7 @@ namespace NorraTia
         static string Pair(string text, string prefix)
         {
             if (string.IsNullOrEmpty(text)) return null;
-            Match m = Regex.Match(text, "\"" + prefix + @"\s*\{([^}]*)\}");
+            Match m = Regex.Match(text, "\"" + prefix + @"""\s*[:=]?\s*\{([^}]*)\}");
             if (!m.Success) return null;
             return m.Groups[1].Value;
         }
@@ -85,9 +85,7 @@ namespace NorraTia
         static string Top(string text, string key)
         {
             if (string.IsNullOrEmpty(text)) return null;
-            Match m = Regex.Match(text, "\"" + key + @"\s*=\s*""(.*?)""");
-            if (m.Success) return m.Groups[1].Value;
-            m = Regex.Match(text, "\"" + key + @"\s*=\s*""(.*?)""");
+            Match m = Regex.Match(text, "\"" + key + @"""\s*[:=]\s*""(.*?)""");
             return m.Success ? m.Groups[1].Value : null;
         }
 

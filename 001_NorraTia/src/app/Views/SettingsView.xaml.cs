@@ -323,7 +323,7 @@ public partial class SettingsView : SectionView
 
     /// <summary>Reopen the legal agreement from the About panel.</summary>
     private void ViewEula_Click(object sender, RoutedEventArgs e) =>
-        new EulaWindow(viewOnly: true) { Owner = Window.GetWindow(this) }.ShowDialog();
+        new EulaWindow(reviewOnly: true) { Owner = Window.GetWindow(this) }.ShowDialog();
 
     private void AddFact(string label, string value)
     {
