@@ -30,6 +30,7 @@ public static class NavCatalog
         new("privacy", "\uE72E", "Privacy", "Switch off telemetry, the advertising ID and the other ways Windows reports on you.", () => new PrivacyView()),
         new("checksum", "\uE928", "Checksums", "Work out CRC32, MD5 and SHA checksums and check a download against the published one.", () => new ChecksumView()),
         new("virustotal", "\uEBE8", "VirusTotal", "Ask VirusTotal what dozens of antivirus engines make of a file.", () => new VirusTotalView()),
+        new("settings", "\uE713", "Settings", "Theme, start-up, license, updates and where NorraTia keeps its files.", () => new SettingsView()),
     };
 
     /// <summary>The entry with this id, or null when there is none.</summary>
