@@ -68,6 +68,9 @@ public static class EventLogService
             case EventFilter.Critical:
                 parts.Add("Level=1");
                 break;
+            case EventFilter.ErrorsAndWarnings:
+                parts.Add("Level=1 or Level=2 or Level=3");
+                break;
             case EventFilter.Crashes:
                 parts.Add("(Provider[@Name='Microsoft-Windows-WER-SystemErrorReporting'] and (EventID=1001 or EventID=1000)) or (Provider[@Name='EventLog'] and EventID=6008) or (Provider[@Name='Microsoft-Windows-Kernel-Power'] and EventID=41)");
                 break;
@@ -80,7 +83,7 @@ public static class EventLogService
         }
 
         if (parts.Count == 0) return "*";
-        return "*[System[" + string.Join(" and ", parts) + "]]";
+        return "*[System[" + string.Join(" and ", parts.Select(p => "(" + p + ")")) + "]]";
     }
 
     private static string LevelName(byte? level)
@@ -110,14 +113,14 @@ public static class EventLogService
     }
 
     /// <summary>Blue screen reports and unexpected shutdowns from the System log, one per crash.</summary>
-    public static List<BsodEvent> GetBlueScreens(int days = 365)
+    public static List<BsodEvent> GetBlueScreens(int daysBack = 365)
     {
         var found = new List<BsodEvent>();
-        var cutoff = TimeSpan.FromDays(days);
+        var cutoff = TimeSpan.FromDays(daysBack);
 
         try
         {
-            var query = new EventLogQuery("System", PathType.LogName, "*[System[TimeCreated[timediff(@SystemTime) <= " + ((long)cutoff.TotalMilliseconds) + "]]]");
+            var query = new EventLogQuery("System", PathType.LogName, BuildXPath(EventFilter.Crashes, cutoff));
             query.ReverseDirection = true;
             using (var reader = new EventLogReader(query))
             {
@@ -154,7 +157,7 @@ public static class EventLogService
         var e = new BsodEvent { Time = time, Source = source, RawMessage = msg };
 
         // A real bug-check event names the stop code directly.
-        var m = Regex.Match(msg ?? "", @"0x[0-9A-F]{8,16}");
+        var m = Regex.Match(msg ?? "", @"0x[0-9A-F]{8,16}", RegexOptions.IgnoreCase);
         if (m.Success)
         {
             e.StopCode = m.Value.ToUpperInvariant();
@@ -169,10 +172,10 @@ public static class EventLogService
             e.StopName = "Kernel power loss (unexpected shutdown)";
         }
 
-        var parms = Regex.Matches(msg ?? "", @"0x[0-9A-F]{10,16}").Cast<Match>().Select(x => x.Value).Skip(1).Take(4).ToArray();
+        var parms = Regex.Matches(msg ?? "", @"0x[0-9A-F]{10,16}", RegexOptions.IgnoreCase).Cast<Match>().Select(x => x.Value).Take(4).ToArray();
         e.Parameters = parms;
 
-        var dump = Regex.Match(msg ?? "", @"[A-Z]:\\[^\r\n]+\.dmp");
+        var dump = Regex.Match(msg ?? "", @"[A-Z]:\\[^\r\n]+\.dmp", RegexOptions.IgnoreCase);
         if (dump.Success) e.DumpFile = dump.Value;
 
         return e;
