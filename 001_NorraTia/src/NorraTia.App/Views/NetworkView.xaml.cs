@@ -92,7 +92,7 @@ public partial class NetworkView : SectionView
         _dns.Set(result.DnsServers ?? "None", result.DnsServers is null ? MetricState.Bad : MetricState.Good);
         _internet.Set(result.InternetReachable ? "Reachable" : "Unreachable",
             result.InternetReachable ? MetricState.Good : MetricState.Bad,
-            result.InternetReachable ? $"{result.PingMs} ms to 8.8.8.8" : "Ping to 8.8.8.8 failed");
+            result.InternetReachable ? $"{result.PingMs} ms to 1.1.1.1" : "Ping to 1.1.1.1 failed");
         _resolution.Set(result.DnsResolves ? "Working" : "Failing",
             result.DnsResolves ? MetricState.Good : MetricState.Bad);
 

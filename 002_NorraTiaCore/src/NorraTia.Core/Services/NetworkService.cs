@@ -57,7 +57,7 @@ public static class NetworkService
         log("Restart Windows to finish the Winsock/TCP reset.");
     }
 
-    /// <summary>Sets the Cloudflare public DNS (1.1.1.1 / 1.0.0.1) on all active adapters.</summary>
+    /// <summary>Sets the Google and Cloudflare public DNS (8.8.8.8 / 1.1.1.1) on all active adapters.</summary>
     public static void SetPublicDns(Action<string> log)
     {
         int count = 0;
@@ -69,7 +69,7 @@ public static class NetworkService
                 using (mo)
                 {
                     var args = mo.GetMethodParameters("SetDNSServerSearchOrder");
-                    args["DNSServerSearchOrder"] = new string[] { "1.1.1.1", "1.0.0.1" };
+                    args["DNSServerSearchOrder"] = new string[] { "8.8.8.8", "1.1.1.1" };
                     mo.InvokeMethod("SetDNSServerSearchOrder", args, null);
                     log($"  → DNS set on {mo["Description"]}");
                     count++;
@@ -80,7 +80,7 @@ public static class NetworkService
         {
             log("Failed: " + ex.Message);
         }
-        log(count > 0 ? $"Public DNS (1.1.1.1 / 1.0.0.1) applied to {count} adapter(s)." : "No active network adapters found.");
+        log(count > 0 ? $"Public DNS (8.8.8.8 / 1.1.1.1) applied to {count} adapter(s)." : "No active network adapters found.");
     }
 
     public static void RenewDhcp(Action<string> log)
@@ -111,7 +111,7 @@ public static class NetworkService
     {
         try
         {
-            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "InstallBox", "Backups");
+            var dir = RegistryBackup.BackupRoot;
             Directory.CreateDirectory(dir);
             var path = Path.Combine(dir, "WindowsFirewall_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") + ".wfw");
             ProcessRunner.Run("netsh.exe", $"advfirewall export \"{path}\"", log);
