@@ -121,7 +121,7 @@ namespace NorraTia
                 Directory.CreateDirectory(snapshotDir);
                 List<string> lines = new List<string>();
                 lines.Add("# NorraTia file association snapshot — one associated program per line");
-                lines.Add("# generated: " + DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss tt"));
+                lines.Add("# generated: " + DateTime.Now.ToString("dd/MM/yyyy hh:mm:ss tt", System.Globalization.CultureInfo.InvariantCulture));
                 lines.Add(string.Empty);
                 foreach (AssociationInfo a in associations)
                     lines.Add(a.Extension + "|" + (a.ProgId ?? string.Empty));
@@ -165,7 +165,7 @@ namespace NorraTia
                     if (line.StartsWith("# generated: "))
                     {
                         DateTime dt;
-                        if (DateTime.TryParse(line.Substring("# generated: ".Length).Trim(), out dt))
+                        if (DateTime.TryParseExact(line.Substring("# generated: ".Length).Trim(), "dd/MM/yyyy hh:mm:ss tt", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out dt))
                             return dt;
                     }
                 }

@@ -88,18 +88,18 @@ public partial class UninstallerView : SectionView
             $"Uninstall finished.\n\nScan for files and registry entries {program.DisplayName} left behind?",
             "Find leftovers"))
         {
-            ScanLeftovers(program);
+            await ScanLeftovers(program);
         }
         Reload();
     }
 
-    private void Leftovers_Click(object sender, RoutedEventArgs e)
+    private async void Leftovers_Click(object sender, RoutedEventArgs e)
     {
         var program = Selected;
-        if (program is not null) ScanLeftovers(program);
+        if (program is not null) await ScanLeftovers(program);
     }
 
-    private async void ScanLeftovers(InstalledProgram program)
+    private async Task ScanLeftovers(InstalledProgram program)
     {
         Log.WriteHeading($"Scanning for leftovers from {program.DisplayName}");
         List<LeftoverItem>? leftovers = null;
