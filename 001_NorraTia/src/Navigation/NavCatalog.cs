@@ -14,9 +14,11 @@ public static class NavCatalog
 {
     public static IReadOnlyList<NavEntry> All { get; } = new List<NavEntry>
     {
+        new("dashboard", "\uE80F", "Dashboard", "Your PC at a glance: health score, what needs attention and a one-click tune-up.", () => new DashboardView()),
         new("health", "\uE95E", "Health score", "Ten quick checks of updates, protection, drives and system files, scored out of 100.", () => new HealthView()),
         new("security", "\uEA18", "Security", "Check activation, firewall, antivirus, UAC, Secure Boot and BitLocker, and see what listens on the network.", () => new SecurityView()),
         new("hardware", "\uE950", "Hardware", "Processor, memory, drives, graphics and network adapters, with each drive's SMART health.", () => new HardwareView()),
+        new("system-report", "\uE8A5", "System report", "Put Windows, hardware, drives, security, drivers and recent crashes into one HTML report.", () => new SystemReportView()),
         new("bsod", "\uE7BA", "Crashes", "See the blue screens and unexpected restarts Windows recorded, and what caused them.", () => new BsodView()),
         new("drivers", "\uE772", "Drivers", "Spot drivers in trouble, and back up, restore or reinstall them.", () => new DriverView()),
         new("disk-space", "\uEDA2", "Disk space", "See which folders and files take up the most room on each drive.", () => new DiskSpaceView()),

@@ -114,7 +114,7 @@ public partial class DashboardView : SectionView
 
             // Junk.
             var junkCategories = JunkCleanerService.GetCategories()
-                .Where(ca => ca.Id is "temp" or "update-cache" or "logs" or "error-reports");
+                .Where(ca => ca.Id is "temp" or "wupdate_cache" or "crash_dumps" or "wer");
             foreach (var category in junkCategories)
                 junkBytes += JunkCleanerService.GetSize(category);
 
@@ -318,7 +318,7 @@ public partial class DashboardView : SectionView
         await RunAsync("Running a quick tune-up", token =>
         {
             var categories = JunkCleanerService.GetCategories()
-                .Where(ca => ca.Id is "temp" or "update-cache" or "logs" or "error-reports");
+                .Where(ca => ca.Id is "temp" or "wupdate_cache" or "crash_dumps" or "wer");
 
             foreach (var category in categories)
             {
