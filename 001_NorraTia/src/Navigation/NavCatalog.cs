@@ -14,6 +14,7 @@ public static class NavCatalog
 {
     public static IReadOnlyList<NavEntry> All { get; } = new List<NavEntry>
     {
+        new("wizard", "\uE945", "One-click tune-up", "Clean junk, browser caches and stale registry entries, then audit security and score the PC, in one go.", () => new WizardView()),
         new("health", "\uE95E", "Health score", "Ten quick checks of updates, protection, drives and system files, scored out of 100.", () => new HealthView()),
         new("security", "\uEA18", "Security", "Check activation, firewall, antivirus, UAC, Secure Boot and BitLocker, and see what listens on the network.", () => new SecurityView()),
         new("hardware", "\uE950", "Hardware", "Processor, memory, drives, graphics and network adapters, with each drive's SMART health.", () => new HardwareView()),
