@@ -39,6 +39,7 @@ public static class NavCatalog
         new("scheduled-maintenance", "\uE823", "Scheduled maintenance", "Let NorraTia tidy up on its own, daily or weekly, and see how the last runs went.", () => new ScheduledMaintenanceView()),
         new("performance", "\uEC4A", "Performance", "Turn off visual effects, background services and throttling that slow Windows down.", () => new PerformanceView()),
         new("privacy", "\uE72E", "Privacy", "Switch off telemetry, the advertising ID and the other ways Windows reports on you.", () => new PrivacyView()),
+        new("cpu-affinity", "\uE9F5", "CPU affinity", "Pick the cores and priority a program runs with, and keep them each time it starts.", () => new CpuAffinityView()),
         new("checksum", "\uE928", "Checksums", "Work out CRC32, MD5 and SHA checksums and check a download against the published one.", () => new ChecksumView()),
         new("virustotal", "\uEBE8", "VirusTotal", "Ask VirusTotal what dozens of antivirus engines make of a file.", () => new VirusTotalView()),
         new("settings", "\uE713", "Settings", "Theme, start-up, license, updates and where NorraTia keeps its files.", () => new SettingsView()),

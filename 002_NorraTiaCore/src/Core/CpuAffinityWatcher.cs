@@ -102,18 +102,14 @@ namespace NorraTia
         /// <summary>Applies an affinity profile to a running process by PID.</summary>
         public static void ApplyProfile(int pid, AffinityProfile profile)
         {
-            try
+            var proc = Process.GetProcessById(pid);
+            if (profile.AffinityMask != 0)
+                proc.ProcessorAffinity = (IntPtr)profile.AffinityMask;
+            if (!string.IsNullOrEmpty(profile.Priority))
             {
-                var proc = Process.GetProcessById(pid);
-                if (profile.AffinityMask != 0)
-                    proc.ProcessorAffinity = (IntPtr)profile.AffinityMask;
-                if (!string.IsNullOrEmpty(profile.Priority))
-                {
-                    var pri = ParsePriority(profile.Priority);
-                    proc.PriorityClass = pri;
-                }
+                var pri = ParsePriority(profile.Priority);
+                proc.PriorityClass = pri;
             }
-            catch { }
         }
 
         private static bool AffinityWatchHasValidatedLicense()

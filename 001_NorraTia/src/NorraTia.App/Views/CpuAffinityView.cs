@@ -186,6 +186,7 @@ namespace NorraTia.App.Views
                 profiles.RemoveAll(p => string.Equals(p.ProcessName, row.Name, StringComparison.OrdinalIgnoreCase));
                 profiles.Add(new AffinityProfile { ProcessName = row.Name, AffinityMask = mask, Priority = SelectedPriority });
                 CpuAffinityWatcher.SaveProfiles(profiles);
+                App.StartAffinityWatcher();
 
                 LoadRules();
                 SetStatus("Rule saved for " + row.Name);
