@@ -12,15 +12,22 @@ public class RegistryScannerTests : IDisposable
         (string)typeof(RegistryScannerUtils).GetMethod("ResolveCommandPath", BindingFlags.NonPublic | BindingFlags.Static)!
             .Invoke(null, new object[] { command })!;
 
+    // The scanner reports an issue when the resolved path is set and does not exist.
+    private static bool IsIssue(string command) =>
+        ResolveCommandPath(command) is { Length: > 0 } path && !File.Exists(path);
+
     [Fact]
-    public void Quoted_command_with_arguments_is_an_issue_only_when_the_program_is_gone()
+    public void Command_with_arguments_is_an_issue_only_when_the_program_is_gone()
     {
         string app = Path.Combine(_dir, "my app.exe");
         File.WriteAllText(app, "");
+        string installed = Path.Combine(Directory.CreateDirectory(Path.Combine(_dir, "Vendor App")).FullName, "app.exe");
+        File.WriteAllText(installed, "");
 
-        // The scanner reports an issue when the resolved path does not exist.
-        Assert.True(File.Exists(ResolveCommandPath("\"" + app + "\" \"%1\"")));
-        Assert.False(File.Exists(ResolveCommandPath("\"" + Path.Combine(_dir, "gone.exe") + "\" \"%1\"")));
+        Assert.False(IsIssue("\"" + app + "\" \"%1\""));
+        Assert.True(IsIssue("\"" + Path.Combine(_dir, "gone.exe") + "\" \"%1\""));
+        Assert.False(IsIssue(installed + " -s"));
+        Assert.False(IsIssue("rundll32.exe x.dll,Start"));
     }
 
     [Fact]

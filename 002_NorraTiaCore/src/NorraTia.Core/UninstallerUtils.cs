@@ -96,7 +96,7 @@ public static class UninstallerUtils
     public static int RunUninstaller(InstalledProgram program, Action<string> log)
     {
         string command = Environment.ExpandEnvironmentVariables(program.UninstallString.Trim());
-        string exe = RegistryScannerUtils.ExtractExecutablePath(command) ?? command;
+        string exe = RegistryScannerUtils.ExtractExecutablePath(command) ?? command.Split(' ')[0]; // null: a bare name such as MsiExec.exe
         if (!File.Exists(exe))
         {
             // An unquoted path with spaces and arguments: cut after ".exe".

@@ -81,7 +81,7 @@ public partial class HardwareView : SectionView
                 List<HardwareGroup>? groups = null;
                 await RunAsync("Reading " + tab.Name.ToLowerInvariant(),
                     _ => groups = tab.Load!());
-                tab.Cached = groups ?? new();
+                tab.Cached = groups; // null when the load did not run (busy), so the next click loads it
             }
             if (_current != tab) return;
             Render(tab.Cached);
@@ -159,12 +159,12 @@ public partial class HardwareView : SectionView
             List<DriveSmartInfo>? result = null;
             await RunAsync("Reading drive health",
                 _ => result = HardwareService.GetSmart());
-            _smart = result ?? new();
+            _smart = result; // null when the load did not run (busy)
         }
         if (_current is null || _current.Name != "Drive health") return;
 
         ContentHost.Children.Clear();
-        if (_smart.Count == 0)
+        if (_smart is null || _smart.Count == 0)
         {
             var none = new TextBlock { Text = "No drives reported SMART data. This is normal for some USB "
                 + "enclosures and virtual disks." };

@@ -62,6 +62,7 @@ namespace NorraTia.App.Views
 
             Log.Muted("Nothing is changed until you select Start tune-up.");
             SizeChanged += delegate { UpdateRing(); };
+            ScoreRing.SizeChanged += delegate { UpdateRing(); }; // the ring starts Collapsed, so it has no size until first shown
         }
 
         protected override void OnBusyChanged(Boolean busy)

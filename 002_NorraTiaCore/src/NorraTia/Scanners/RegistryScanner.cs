@@ -190,7 +190,7 @@ namespace NorraTia
             string trimmed = progId.Trim();
             trimmed = System.Environment.ExpandEnvironmentVariables(trimmed);
             trimmed = ExtractExecutablePath(trimmed);
-            if (File.Exists(trimmed)) return trimmed;
+            if (trimmed == null || File.Exists(trimmed)) return trimmed;
             int space = trimmed.IndexOf(' ');
             if (space > 0)
             {
@@ -478,13 +478,15 @@ namespace NorraTia
                 if (endQuote > 1) return path.Substring(1, endQuote - 1);
             }
             if (File.Exists(path)) return path;
-            int space = path.IndexOf(' ');
-            if (space > 0)
+            // Unquoted, as Windows reads a command line: the first prefix ending before a space that is a file.
+            for (int space = path.IndexOf(' '); space > 0; space = path.IndexOf(' ', space + 1))
             {
                 var candidate = path.Substring(0, space);
                 if (File.Exists(candidate)) return candidate;
             }
-            return path.Contains(StringTable.LookupString299()) ? path.Substring(0, path.IndexOf(' ')) : path;
+            var program = path.Contains(StringTable.LookupString299()) ? path.Substring(0, path.IndexOf(' ')) : path;
+            // A bare name (ctfmon.exe, rundll32.exe) is found on the search path and cannot be checked here.
+            return string.IsNullOrEmpty(Path.GetDirectoryName(program)) ? null : program;
         }
 
         // ---------- Shortcut target (.lnk support via ComObject, no extra deps) ----------
