@@ -35,9 +35,9 @@ public partial class PerformanceView : SectionView
 
     private void Scan_Click(object sender, RoutedEventArgs e) => Scan();
 
-    private async void Scan()
+    private async void Scan(bool clearLog = true)
     {
-        Log.Clear();
+        if (clearLog) Log.Clear(); // kept after an action, so its results stay readable
         Log.WriteHeading("Scanning performance tweaks");
 
         var rows = List.AllItems.ToList();
@@ -142,7 +142,7 @@ public partial class PerformanceView : SectionView
 
         Log.Write($"Applied {success} tweak(s){(failed > 0 ? $", {failed} failed" : "")}.");
         Log.Muted("Some tweaks only take effect after a restart.");
-        Scan();
+        Scan(clearLog: false);
     }
 
     private async void Restore_Click(object sender, RoutedEventArgs e)
@@ -180,6 +180,6 @@ public partial class PerformanceView : SectionView
         });
 
         Log.Write($"Restored {success} tweak(s){(failed > 0 ? $", {failed} failed" : "")}.");
-        Scan();
+        Scan(clearLog: false);
     }
 }

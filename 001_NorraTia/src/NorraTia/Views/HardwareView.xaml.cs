@@ -78,12 +78,13 @@ public partial class HardwareView : SectionView
         {
             if (tab.Cached is null)
             {
+                if (IsBusy) return; // another load is running; it shows this tab when it ends
                 List<HardwareGroup>? groups = null;
                 await RunAsync("Reading " + tab.Name.ToLowerInvariant(),
                     _ => groups = tab.Load!());
-                tab.Cached = groups; // null when the load did not run (busy), so the next click loads it
+                tab.Cached = groups; // null when the load failed, so the next click loads it
             }
-            if (_current != tab) return;
+            if (_current != tab) { Select(_current!); return; }
             Render(tab.Cached);
         }
     }
@@ -156,12 +157,13 @@ public partial class HardwareView : SectionView
     {
         if (_smart is null)
         {
+            if (IsBusy) return; // another load is running; it shows this tab when it ends
             List<DriveSmartInfo>? result = null;
             await RunAsync("Reading drive health",
                 _ => result = HardwareService.GetSmart());
-            _smart = result; // null when the load did not run (busy)
+            _smart = result; // null when the load failed
         }
-        if (_current is null || _current.Name != "Drive health") return;
+        if (_current is null || _current.Name != "Drive health") { if (_current is not null) Select(_current); return; }
 
         ContentHost.Children.Clear();
         if (_smart is null || _smart.Count == 0)
@@ -231,6 +233,7 @@ public partial class HardwareView : SectionView
 
         string? html = null;
         await RunAsync("Building the hardware report", _ => html = BuildReport());
+        if (_current is not null) Select(_current); // shows a tab picked while the report was built
         if (html is null) return;
 
         try

@@ -294,13 +294,14 @@ namespace NorraTia.App.Views
                        freedBytes > 0 ? MetricState.Good : MetricState.Neutral,
                        "reclaimed on disk");
 
-            if (Find("registry").Wanted) _registry.Set(registryRemoved.ToString(),
+            // A stage's Outcome is set only when it finishes, so a failed or stopped one has none.
+            if (Find("registry").Outcome != null) _registry.Set(registryRemoved.ToString(),
                                                        registryFailed > 0 ? MetricState.Warning : MetricState.Good,
                                                        registryFailed > 0 ? registryFailed + " could not be removed"
                                                                           : "removed");
-            else _registry.Set("—", MetricState.Neutral, "skipped");
+            else _registry.Set("—", MetricState.Neutral, Find("registry").Wanted ? "did not finish" : "skipped");
 
-            if (Find("security").Wanted)
+            if (Find("security").Outcome != null)
             {
                 Int32 needsAttention = securityBad + securityWarn;
                 _security.Set(needsAttention.ToString(),
@@ -308,7 +309,7 @@ namespace NorraTia.App.Views
                               needsAttention == 0 ? "all " + securityTotal + " checks passed"
                                                   : "of " + securityTotal + " checks need attention");
             }
-            else _security.Set("—", MetricState.Neutral, "skipped");
+            else _security.Set("—", MetricState.Neutral, Find("security").Wanted ? "did not finish" : "skipped");
 
             ShowVerdict(canceled, freedBytes, registryRemoved, securityBad + securityWarn);
         }
@@ -350,10 +351,10 @@ namespace NorraTia.App.Views
 
             HeadlineText.Text = "Tune-up finished";
             VerdictText.Text  = (remarks.Count > 0 ? String.Join(", ", remarks) + ". "
-                                                   : "Nothing needed clearing. ") +
+                                                   : _stages.Any(s => s.Wanted && s.Outcome == null) ? "Some jobs failed — see the log. " : "Nothing needed clearing. ") +
                                 (securityAttention > 0
                                     ? Format.Count(securityAttention, "security check") + " worth a look — open the Security Audit section for the detail."
-                                    : "Security checks look fine.");
+                                    : Find("security").Outcome != null ? "Security checks look fine." : "");
 
             Log.WriteHeading("Done");
             Log.Success(VerdictText.Text);

@@ -46,9 +46,9 @@ public partial class JunkCleanerView : SectionView
 
     private void Scan_Click(object sender, RoutedEventArgs e) => Scan();
 
-    private async void Scan()
+    private async void Scan(bool clearLog = true)
     {
-        Log.Clear();
+        if (clearLog) Log.Clear(); // kept after an action, so its results stay readable
         Log.WriteHeading("Measuring junk");
 
         var rows = List.AllItems.ToList();
@@ -103,7 +103,7 @@ public partial class JunkCleanerView : SectionView
         long selected = 0;
         foreach (var row in List.CheckedItems)
         {
-            if (_sizes.TryGetValue(row, out var size)) selected += size;
+            lock (_sizes) { if (_sizes.TryGetValue(row, out var size)) selected += size; } // the scan may still be filling it
         }
 
         SelectedText.Text = _sizes.Count == 0 ? "" : $"{Format.Bytes(selected)} selected for cleaning";
@@ -157,6 +157,6 @@ public partial class JunkCleanerView : SectionView
         Log.Write($"Freed {Format.Bytes(freed)}.");
         SetStatus($"Freed {Format.Bytes(freed)}");
 
-        Scan();
+        Scan(clearLog: false);
     }
 }

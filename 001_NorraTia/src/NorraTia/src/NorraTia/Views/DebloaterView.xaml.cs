@@ -38,9 +38,9 @@ public partial class DebloaterView : SectionView
 
     private void Scan_Click(object sender, RoutedEventArgs e) => Scan();
 
-    private async void Scan()
+    private async void Scan(bool clearLog = true)
     {
-        Log.Clear();
+        if (clearLog) Log.Clear(); // kept after an action, so its results stay readable
         Log.WriteHeading("Scanning installed packages");
         Log.Muted("Asking Windows for every AppX package on this machine...");
 
@@ -119,6 +119,6 @@ public partial class DebloaterView : SectionView
         });
 
         Log.Write($"Removed {success} app(s)" + (failed > 0 ? $", {failed} failed" : "") + ".");
-        Scan();
+        Scan(clearLog: false);
     }
 }
