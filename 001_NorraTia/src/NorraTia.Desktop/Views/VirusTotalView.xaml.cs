@@ -130,6 +130,7 @@ public partial class VirusTotalView : SectionView
 
     async void Check()
     {
+        if (_uploadCts is not null) return; // an upload is running; its verdict is shown when it ends
         string? path = ResolveFile("lookup");
         if (path is null) return;
 
@@ -258,7 +259,7 @@ public partial class VirusTotalView : SectionView
         }
         else
         {
-            VerdictText.Text = result.Malicious + " of " + result.Total + " engines flagged this";
+            VerdictText.Text = (result.Malicious + result.Suspicious) + " of " + result.Total + " engines flagged this";
             VerdictText.SetResourceReference(TextBlock.ForegroundProperty,
                 result.Malicious >= 3 ? "DangerBrush" : "WarningBrush");
             VerdictDetail.Text = result.Malicious >= 3

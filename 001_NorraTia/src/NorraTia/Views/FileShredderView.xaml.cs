@@ -67,7 +67,7 @@ namespace NorraTia.App.Views
                     if (System.IO.Directory.Exists(path)) expanded.AddRange(System.IO.Directory.GetFiles(path, "*", System.IO.SearchOption.AllDirectories));
                     else if (System.IO.File.Exists(path)) expanded.Add(path);
                 }
-                catch { }
+                catch (Exception ex) { Prompt.Error("Could not read " + path + ": " + ex.Message); }
             }
             AddPaths(expanded);
         }

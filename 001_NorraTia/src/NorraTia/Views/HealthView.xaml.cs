@@ -51,6 +51,7 @@ public partial class HealthView : SectionView
 
     async void Recalculate()
     {
+        string previousScore = ScoreText.Text, previousRating = RatingText.Text;
         ScoreText.Text = "…";
         RatingText.Text = "Checking…";
 
@@ -60,7 +61,7 @@ public partial class HealthView : SectionView
         {
             (score, checks) = HealthScoreCalculator.Calculate();
         });
-        if (checks is null) return; // cancelled — keep the previous result
+        if (checks is null) { ScoreText.Text = previousScore; RatingText.Text = previousRating; return; } // failed — keep the previous result
 
         _score = score;
         _rows = checks.Select(c => new CheckRow

@@ -74,7 +74,7 @@ public partial class FileUnlockerView : SectionView
         List<LockingProcess>? holders = null;
         await RunAsync("Checking for locks", _ => holders = FileUnlockerUtils.GetLockingProcesses(path));
 
-        holders ??= new List<LockingProcess>();
+        if (holders is null) { ProcessList.ItemsSource = null; ResultText.Text = "Could not check"; return; } // the error was shown
         ProcessList.ItemsSource = holders;
 
         if (holders.Count == 0)
