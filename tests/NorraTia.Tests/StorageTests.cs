@@ -43,6 +43,23 @@ public class StorageTests
     }
 
     [Fact]
+    public void Disk_space_scans_count_a_folder_once_when_a_link_points_back_to_the_root()
+    {
+        var root = MakeTree();
+        try
+        {
+            // Followed, the link would walk the whole tree again inside Music, level after level.
+            Directory.CreateSymbolicLink(Path.Combine(root, "Music", "Loop"), root);
+            using var bounded = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+
+            Assert.Equal(new long[] { 9000, 2100, 500, 0 }, FileScanService.GetChildFolders(root, bounded.Token).Select(f => f.Size));
+            Assert.Equal(3, FileScanService.FindLargeFiles(root, 1000, 0, bounded.Token).Count);
+            Assert.Empty(FileScanService.FindDuplicates(new[] { root }, 1000, bounded.Token, _ => { }));
+        }
+        finally { Directory.Delete(root, true); }
+    }
+
+    [Fact]
     public void Cancelled_disk_space_scan_is_reported_as_cancelled()
     {
         var root = MakeTree();

@@ -37,6 +37,8 @@ public static class FileScanService
 {
     private static readonly string[] SkipFolderNames = { "System Volume Information", "$Recycle.Bin", "Config.Msi" };
     private const int SampleSize = 8192;
+    // Links and junctions are not followed: one pointing to an ancestor would walk the same files forever.
+    private static readonly EnumerationOptions NoLinks = new() { AttributesToSkip = FileAttributes.ReparsePoint };
 
     private static bool IsSkippedFolder(string path)
     {
@@ -58,7 +60,7 @@ public static class FileScanService
             {
                 foreach (var file in Directory.EnumerateFiles(current))
                     try { total += new FileInfo(file).Length; } catch { }
-                foreach (var dir in Directory.EnumerateDirectories(current))
+                foreach (var dir in Directory.EnumerateDirectories(current, "*", NoLinks))
                     stack.Push(dir);
             }
             catch { }
@@ -71,7 +73,7 @@ public static class FileScanService
         var folders = new List<FolderUsage>();
         try
         {
-            foreach (var dir in Directory.EnumerateDirectories(path))
+            foreach (var dir in Directory.EnumerateDirectories(path, "*", NoLinks))
             {
                 token.ThrowIfCancellationRequested();
                 if (IsSkippedFolder(dir)) continue;
@@ -121,7 +123,7 @@ public static class FileScanService
                     }
                     catch { }
                 }
-                foreach (var dir in Directory.EnumerateDirectories(current))
+                foreach (var dir in Directory.EnumerateDirectories(current, "*", NoLinks))
                     stack.Push(dir);
             }
             catch { }
@@ -160,7 +162,7 @@ public static class FileScanService
                         }
                         catch { }
                     }
-                    foreach (var dir in Directory.EnumerateDirectories(current))
+                    foreach (var dir in Directory.EnumerateDirectories(current, "*", NoLinks))
                         stack.Push(dir);
                 }
                 catch { }
