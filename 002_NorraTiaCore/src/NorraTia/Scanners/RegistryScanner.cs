@@ -218,8 +218,8 @@ namespace NorraTia
                         var stubPath = subKey.GetValue(null) as string;
                         if (string.IsNullOrEmpty(stubPath)) continue;
 
-                        stubPath = Environment.ExpandEnvironmentVariables(stubPath).Trim('"');
-                        if (!File.Exists(stubPath))
+                        stubPath = ResolveCommandPath(stubPath);
+                        if (!string.IsNullOrEmpty(stubPath) && !File.Exists(stubPath))
                         {
                             var fullKeyPath = StringTable.GetString724() + subKeyName;
                             if (!HasSubKeyWithWriteAccess(fullKeyPath)) continue;
