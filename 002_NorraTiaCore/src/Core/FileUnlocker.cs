@@ -86,7 +86,7 @@ namespace NorraTia
                 else if (System.IO.Directory.Exists(path))
                 {
                     resources.Add(path);
-                    try { resources.AddRange(System.IO.Directory.GetFiles(path, "*", System.IO.SearchOption.AllDirectories)); }
+                    try { resources.AddRange(System.IO.Directory.GetFiles(path, "*", new System.IO.EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 })); }
                     catch { }
                 }
                 else
@@ -111,7 +111,7 @@ namespace NorraTia
                     {
                         try
                         {
-                            var proc = System.Diagnostics.Process.GetProcessById(info[i].process.processId);
+                            using var proc = System.Diagnostics.Process.GetProcessById(info[i].process.processId);
                             lockers.Add(new LockingProcess
                             {
                                 Pid = proc.Id,
@@ -119,7 +119,6 @@ namespace NorraTia
                                 Path = SafeGetPath(proc),
                                 Description = info[i].appName
                             });
-                            proc.Dispose();
                         }
                         catch { }
                     }
