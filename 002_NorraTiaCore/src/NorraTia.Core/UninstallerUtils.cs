@@ -136,10 +136,12 @@ public static class UninstallerUtils
         string[] programRoots = Folders(Environment.SpecialFolder.ProgramFiles, Environment.SpecialFolder.ProgramFilesX86);
         string[] dataRoots = Folders(Environment.SpecialFolder.CommonApplicationData, Environment.SpecialFolder.ApplicationData,
             Environment.SpecialFolder.LocalApplicationData);
-        // Some programs record a shared folder (Program Files, the user profile) as their install location: never offer that.
+        // Some programs record a shared folder (Program Files, the user profile) or a folder inside Windows (System32)
+        // as their install location: never offer that.
         string[] sharedRoots = programRoots.Concat(dataRoots)
             .Concat(Folders(Environment.SpecialFolder.Windows, Environment.SpecialFolder.UserProfile)).ToArray();
         string location = program.InstallLocation.Length > 3 && !sharedRoots.Any(r => IsUnder(r, program.InstallLocation))
+            && !Folders(Environment.SpecialFolder.Windows).Any(w => IsUnder(program.InstallLocation, w))
             ? program.InstallLocation : "";
         if (location.Length > 0 && Directory.Exists(location))
             AddFolder(found, location, "Install folder");
@@ -155,9 +157,13 @@ public static class UninstallerUtils
             {
                 // The publisher's folder only when nothing but this program's folder is in it.
                 string publisherDir = Path.Combine(root, publisher);
-                if (Directory.Exists(publisherDir) && Directory.EnumerateFileSystemEntries(publisherDir)
-                        .All(e => found.Any(f => SamePath(f.Path, e))))
-                    AddFolder(found, publisherDir, "Publisher folder");
+                try
+                {
+                    if (Directory.Exists(publisherDir) && Directory.EnumerateFileSystemEntries(publisherDir)
+                            .All(e => found.Any(f => SamePath(f.Path, e))))
+                        AddFolder(found, publisherDir, "Publisher folder");
+                }
+                catch { }
             }
         }
 
