@@ -202,14 +202,6 @@ namespace NorraTia
                     if (isProtocol) uc = @"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\" + assoc.Extension + @"\UserChoice";
                     else uc = @"Software\Microsoft\Windows\CurrentVersion\Explorer\FileExts\" + assoc.Extension + @"\UserChoice";
                     try { Registry.CurrentUser.DeleteSubKey(uc, false); } catch { }
-                    using (RegistryKey k = Registry.CurrentUser.CreateSubKey(uc))
-                    {
-                        if (k != null)
-                        {
-                            k.SetValue("ProgId", assoc.ProgId, RegistryValueKind.String);
-                            restored = true;
-                        }
-                    }
                 }
                 catch { }
                 if (!restored && !isProtocol)
@@ -256,7 +248,7 @@ namespace NorraTia
                 {
                     string stdout = p.StandardOutput.ReadToEnd();
                     p.WaitForExit(5000);
-                    return stdout;
+                    return p.ExitCode == 0 ? stdout : null;
                 }
             }
             catch { return null; }
