@@ -147,6 +147,24 @@ public class HealthScoreTests
         Assert.Contains("repaired damaged files", repaired.Detail);
     }
 
+    [Fact]
+    public void Drive_scorer_adds_points_for_a_hot_drive_and_none_for_a_cool_one()
+    {
+        // DriveHealth.HealthScorer is internal: its points count against a drive, so a hotter drive scores higher.
+        var type = typeof(HealthScoreCalculator).Assembly.GetType("DriveHealth.HealthScorer")!;
+        foreach (var score in new[] { "ComputeScore", "ComputeBaseScore" })
+        {
+            int At(int celsius)
+            {
+                var scorer = Activator.CreateInstance(type, nonPublic: true)!;
+                type.GetProperty("Temperature")!.SetValue(scorer, celsius);
+                return (int)type.GetProperty(score)!.GetValue(scorer)!;
+            }
+            Assert.Equal(0, At(35));
+            Assert.Equal(2, At(100));
+        }
+    }
+
     private static DriveSmartInfo Drive(string model, string status) => new()
     {
         DriveModel = model,

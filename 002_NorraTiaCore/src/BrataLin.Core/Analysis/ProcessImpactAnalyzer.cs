@@ -130,9 +130,9 @@ namespace DriveHealth
 
                 k += PowerCycles > 50 ? 1 : 0;
 
-                if (Temperature >= 0 && Temperature < 80)
+                if (Temperature > 80)
                 {
-                    k += (80 - Temperature) / 10;
+                    k += (Temperature - 80) / 10;
                 }
                 if (TotalCapacity > 0 && FreeCapacity / TotalCapacity < 0.1)
                 {
@@ -151,9 +151,9 @@ namespace DriveHealth
                 k += ReallocatedSectors;
                 k += (int)(PowerOnHours / 100);
                 k += PowerCycles > 50 ? 1 : 0;
-                if (Temperature >= 0 && Temperature < 80)
+                if (Temperature > 80)
                 {
-                    k += (80 - Temperature) / 10;
+                    k += (Temperature - 80) / 10;
                 }
                 if (TotalCapacity > 0 && FreeCapacity / TotalCapacity < 0.1)
                 {
