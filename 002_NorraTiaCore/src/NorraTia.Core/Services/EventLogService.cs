@@ -24,10 +24,11 @@ public static class EventLogService
             {
                 var query = new EventLogQuery(log, PathType.LogName, BuildXPath(filter, window));
                 query.ReverseDirection = true; // newest first
+                int first = rows.Count;
                 using (var reader = new EventLogReader(query))
                 {
                     EventRecord rec;
-                    while (rows.Count < max && (rec = reader.ReadEvent()) != null)
+                    while (rows.Count - first < max && (rec = reader.ReadEvent()) != null)
                     {
                         using (rec)
                         {
@@ -227,7 +228,7 @@ public static class EventLogService
             var minidump = System.IO.Path.Combine(windir, "Minidump");
             if (System.IO.Directory.Exists(minidump))
             {
-                foreach (var f in System.IO.Directory.GetFiles(minidump, "*.dmp"))
+                foreach (var f in System.IO.Directory.GetFiles(minidump, "*.dmp", new System.IO.EnumerationOptions { AttributesToSkip = 0 }))
                 {
                     try
                     {
@@ -271,7 +272,7 @@ public static class EventLogService
                 default: k = "Unknown"; break;
             }
             bool o = overwrite != null && Convert.ToInt32(overwrite) == 1;
-            return k + (o ? ", overwrite existing dump (single MEMORY.DMP)" : ", keeps one dump per crash in Minidump folder");
+            return k + (o ? ", overwrite existing dump (single MEMORY.DMP)" : ", keeps the existing dump (not overwritten)");
         }
         catch
         {
