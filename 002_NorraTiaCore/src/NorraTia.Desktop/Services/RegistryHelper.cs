@@ -38,6 +38,7 @@ namespace NorraTia.Services
             {
                 if (k == null) throw new InvalidOperationException("Could not create key: " + FullPath(root, path));
                 if (value is int) k.SetValue(valueName, (int)value, RegistryValueKind.DWord);
+                else if (value == null) k.DeleteValue(valueName, false);
                 else k.SetValue(valueName, value.ToString(), RegistryValueKind.String);
             }
         }
