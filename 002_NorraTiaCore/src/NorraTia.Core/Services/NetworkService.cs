@@ -64,13 +64,15 @@ public static class NetworkService
         try
         {
             using var mos = new ManagementObjectSearcher("SELECT * FROM Win32_NetworkAdapterConfiguration WHERE IPEnabled = True");
-            foreach (ManagementObject mo in mos.Get())
+            using var found = mos.Get();
+            foreach (ManagementObject mo in found)
             {
                 using (mo)
                 {
                     var args = mo.GetMethodParameters("SetDNSServerSearchOrder");
                     args["DNSServerSearchOrder"] = new string[] { "8.8.8.8", "1.1.1.1" };
-                    mo.InvokeMethod("SetDNSServerSearchOrder", args, null);
+                    var ret = Convert.ToUInt32(mo.InvokeMethod("SetDNSServerSearchOrder", args, null)["ReturnValue"]);
+                    if (ret > 1) { log($"  → DNS not set on {mo["Description"]} (error {ret})"); continue; } // 0 = done, 1 = done after a restart
                     log($"  → DNS set on {mo["Description"]}");
                     count++;
                 }
@@ -80,7 +82,7 @@ public static class NetworkService
         {
             log("Failed: " + ex.Message);
         }
-        log(count > 0 ? $"Public DNS (8.8.8.8 / 1.1.1.1) applied to {count} adapter(s)." : "No active network adapters found.");
+        log(count > 0 ? $"Public DNS (8.8.8.8 / 1.1.1.1) applied to {count} adapter(s)." : "Public DNS was not set on any active network adapter.");
     }
 
     public static void RenewDhcp(Action<string> log)
@@ -135,7 +137,7 @@ public static class NetworkService
         {
             var val = RegistryHelper.Read("HKLM", @"SYSTEM\CurrentControlSet\Services\Tcpip6\Parameters", "DisabledComponents");
             if (val == null) return false; // not configured → IPv6 enabled by default
-            return Convert.ToInt64(val) != 0;
+            return (Convert.ToInt64(val) & 0x11) == 0x11; // tunnel (0x01) and native (0x10) interfaces both off; 0x20 only prefers IPv4
         }
         catch { return false; }
     }
