@@ -31,16 +31,12 @@ namespace NorraTia
 
         public static void SaveProfiles(List<AffinityProfile> profiles)
         {
-            try
-            {
-                var dir = Path.GetDirectoryName(ProfilesFile)!;
-                if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
-                using var ms = new MemoryStream();
-                var ser = new DataContractJsonSerializer(typeof(List<AffinityProfile>));
-                ser.WriteObject(ms, profiles);
-                File.WriteAllBytes(ProfilesFile, ms.ToArray());
-            }
-            catch { }
+            var dir = Path.GetDirectoryName(ProfilesFile)!;
+            if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
+            using var ms = new MemoryStream();
+            var ser = new DataContractJsonSerializer(typeof(List<AffinityProfile>));
+            ser.WriteObject(ms, profiles);
+            File.WriteAllBytes(ProfilesFile, ms.ToArray());
         }
 
         public static void StartWatching()
@@ -102,7 +98,7 @@ namespace NorraTia
         /// <summary>Applies an affinity profile to a running process by PID.</summary>
         public static void ApplyProfile(int pid, AffinityProfile profile)
         {
-            var proc = Process.GetProcessById(pid);
+            using var proc = Process.GetProcessById(pid);
             if (profile.AffinityMask != 0)
                 proc.ProcessorAffinity = (IntPtr)profile.AffinityMask;
             if (!string.IsNullOrEmpty(profile.Priority))

@@ -131,7 +131,7 @@ public static class JunkCleanerService
             }
             foreach (var d in Directory.EnumerateDirectories(path))
             {
-                try { var s = FolderSize(d); Directory.Delete(d, recursive: true); recovered += s; } catch { locked++; }
+                var s = FolderSize(d); try { Directory.Delete(d, recursive: true); } catch { locked++; } recovered += s - FolderSize(d);
             }
         }
         catch (Exception ex) { log("  " + path + " — " + ex.Message); }

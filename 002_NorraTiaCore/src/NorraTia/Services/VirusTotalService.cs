@@ -71,6 +71,7 @@ public static class VirusTotalService
         {
             result.Sha256 = ComputeSha256(path, token);
         }
+        catch (OperationCanceledException) { throw; }
         catch (Exception ex)
         {
             result.Error = $"Could not read the file: {ex.Message}";
@@ -99,7 +100,7 @@ public static class VirusTotalService
             result.Found = true;
             return result;
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
         catch (Exception ex)
         {
             result.Error = "VirusTotal lookup failed: " + ex.Message;
@@ -172,7 +173,7 @@ public static class VirusTotalService
 
             return await PollAnalysisAsync(analysisId, key, path, result, progress, token).ConfigureAwait(false);
         }
-        catch (OperationCanceledException) { throw; }
+        catch (OperationCanceledException) when (token.IsCancellationRequested) { throw; }
         catch (Exception ex)
         {
             result.Error = "VirusTotal upload failed: " + ex.Message;
