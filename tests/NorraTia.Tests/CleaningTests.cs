@@ -101,4 +101,16 @@ public class CleaningTests
         }
         finally { Directory.Delete(folder, true); }
     }
+
+    [Fact]
+    public void Cancelling_a_free_space_wipe_stops_cipher()
+    {
+        using var box = new Sandbox();
+        box.Tool("cipher.exe", "sleep 60");
+        using var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(500));
+        var watch = System.Diagnostics.Stopwatch.StartNew();
+
+        Assert.ThrowsAny<OperationCanceledException>(() => ShredderService.WipeFreeSpace("C:", _ => { }, cancel.Token));
+        Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30));
+    }
 }

@@ -12,11 +12,12 @@ public static class ProcessRunner
 
     private const string PowerShellArgs = "-NoProfile -NonInteractive -ExecutionPolicy Bypass -Command ";
 
-    /// <summary>Runs a program and returns its exit code, or -1 when it could not start or timed out.</summary>
-    public static int Run(string fileName, string arguments, Action<string> log, int timeoutMs = DefaultTimeoutMs)
+    /// <summary>Runs a program and returns its exit code, or -1 when it could not start or timed out.
+    /// Cancelling the token stops the program.</summary>
+    public static int Run(string fileName, string arguments, Action<string> log, int timeoutMs = DefaultTimeoutMs, CancellationToken token = default)
     {
         log ??= _ => { };
-        return Execute(fileName, arguments, log, timeoutMs, out _);
+        return Execute(fileName, arguments, log, timeoutMs, out _, token);
     }
 
     /// <summary>Runs a PowerShell script and returns its exit code.</summary>
@@ -26,7 +27,7 @@ public static class ProcessRunner
     /// <summary>Runs a program and returns what it wrote; "" when it could not run. Never null.</summary>
     public static string RunAndCapture(string fileName, string arguments, int timeoutMs = DefaultTimeoutMs)
     {
-        Execute(fileName, arguments, _ => { }, timeoutMs, out var output);
+        Execute(fileName, arguments, _ => { }, timeoutMs, out var output, default);
         return output;
     }
 
@@ -38,7 +39,7 @@ public static class ProcessRunner
     private static string Quote(string script) =>
         "\"" + Regex.Replace(script, @"(\\*)(""|\z)", m => m.Groups[1].Value + m.Groups[1].Value + (m.Groups[2].Length > 0 ? "\\\"" : "")) + "\"";
 
-    private static int Execute(string fileName, string arguments, Action<string> log, int timeoutMs, out string output)
+    private static int Execute(string fileName, string arguments, Action<string> log, int timeoutMs, out string output, CancellationToken token)
     {
         var text = new StringBuilder();
         output = "";
@@ -72,6 +73,7 @@ public static class ProcessRunner
             process.Start();
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
+            using var stop = token.Register(() => { try { process.Kill(entireProcessTree: true); } catch { } });
 
             if (!process.WaitForExit(timeoutMs))
             {

@@ -157,7 +157,7 @@ namespace NorraTia.App.Views
             if (!ok) return;
 
             Log.WriteHeading("Wiping free space on " + drive);
-            await RunAsync("Wiping free space", delegate(System.Threading.CancellationToken token) { ShredderService.WipeFreeSpace(drive, Log.Sink); });
+            await RunAsync("Wiping free space", delegate(System.Threading.CancellationToken token) { ShredderService.WipeFreeSpace(drive, Log.Sink, token); });
         }
 
         /// <summary>The displayed row — path plus size, formatted. Bound directly.</summary>

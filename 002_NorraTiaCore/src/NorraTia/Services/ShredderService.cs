@@ -86,10 +86,11 @@ public static class ShredderService
         }
     }
 
-    /// <summary>Overwrites the unused space of a drive ("C:") with cipher /w. Can take hours.</summary>
-    public static void WipeFreeSpace(string letter, Action<string> log)
+    /// <summary>Overwrites the unused space of a drive ("C:") with cipher /w. Can take hours; cancelling stops it.</summary>
+    public static void WipeFreeSpace(string letter, Action<string> log, CancellationToken token = default)
     {
-        int code = ProcessRunner.Run("cipher.exe", "/w:" + letter.TrimEnd('\\') + "\\", log, Timeout.Infinite);
+        int code = ProcessRunner.Run("cipher.exe", "/w:" + letter.TrimEnd('\\') + "\\", log, Timeout.Infinite, token);
+        token.ThrowIfCancellationRequested();
         log(code == 0 ? "Free space on " + letter + " wiped." : "cipher exited with code " + code + ".");
     }
 }
