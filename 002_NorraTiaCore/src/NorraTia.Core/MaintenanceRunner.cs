@@ -386,14 +386,10 @@ namespace NorraTia
         /// <summary>保存用户勾选的任务到配置文件</summary>
         public static void SaveEnabledTasks(IEnumerable<string> enabledIds)
         {
-            try
-            {
-                Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
-                var lines = new List<string> { StringTable.LookupString302() };
-                lines.AddRange(enabledIds);
-                File.WriteAllLines(ConfigPath, lines, Encoding.UTF8);
-            }
-            catch { }
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
+            var lines = new List<string> { StringTable.LookupString302() };
+            lines.AddRange(enabledIds);
+            File.WriteAllLines(ConfigPath, lines, Encoding.UTF8);
         }
 
         /// <summary>获取日志目录中所有最近的日志文件</summary>

@@ -53,7 +53,7 @@ namespace NorraTia.App.Views
  {
   MaintenanceRunner.SaveEnabledTasks(TaskList.CheckedItems.Select(i => Convert.ToString(i.Tag)).ToList());
  }
- catch { }
+ catch (Exception ex) { Prompt.Error("Could not save the ticked tasks: " + ex.Message); }
  }
 
  private void RefreshSchedule()
