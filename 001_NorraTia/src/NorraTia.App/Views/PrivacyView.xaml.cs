@@ -35,9 +35,9 @@ public partial class PrivacyView : SectionView
 
     private void Scan_Click(object sender, RoutedEventArgs e) => Scan();
 
-    private async void Scan()
+    private async void Scan(bool clearLog = true)
     {
-        Log.Clear();
+        if (clearLog) Log.Clear(); // kept after an action, so its results stay readable
         Log.WriteHeading("Scanning privacy settings");
 
         var rows = List.AllItems.ToList();
@@ -118,7 +118,7 @@ public partial class PrivacyView : SectionView
         });
 
         Log.Write($"Applied {success} setting(s){(failed > 0 ? $", {failed} failed" : "")}.");
-        Scan();
+        Scan(clearLog: false);
     }
 
     private async void Restore_Click(object sender, RoutedEventArgs e)
@@ -156,6 +156,6 @@ public partial class PrivacyView : SectionView
         });
 
         Log.Write($"Restored {success} setting(s){(failed > 0 ? $", {failed} failed" : "")}.");
-        Scan();
+        Scan(clearLog: false);
     }
 }

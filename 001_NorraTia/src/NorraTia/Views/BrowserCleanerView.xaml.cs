@@ -24,9 +24,9 @@ public partial class BrowserCleanerView : SectionView
 
     private void Scan_Click(object sender, RoutedEventArgs e) => Scan();
 
-    private async void Scan()
+    private async void Scan(bool clearLog = true)
     {
-        Log.Clear();
+        if (clearLog) Log.Clear(); // kept after an action, so its results stay readable
         Log.WriteHeading("Looking for browser profiles");
 
         List<BrowserProfile>? profiles = null;
@@ -132,6 +132,6 @@ public partial class BrowserCleanerView : SectionView
         Log.WriteHeading("Done");
         Log.Write("Freed " + Infrastructure.Format.Bytes(freed) + ".");
         SetStatus("Freed " + Infrastructure.Format.Bytes(freed) + " of browser data");
-        Scan();
+        Scan(clearLog: false);
     }
 }
