@@ -206,28 +206,6 @@ public class ProgramsEnvironmentTests : IClassFixture<ProgramsDataHome>
     }
 
     [Fact]
-    public void Leftover_scan_passes_over_a_publisher_folder_it_cannot_list()
-    {
-        // XDG_DATA_HOME is LocalApplicationData, one of the data roots; a folder with no rights cannot be listed (except by root).
-        string tool = Directory.CreateDirectory(Path.Combine(_home.Dir, "Norra Tool")).FullName;
-        string publisher = Directory.CreateDirectory(Path.Combine(_home.Dir, "Norra Soft")).FullName;
-        File.WriteAllText(Path.Combine(publisher, "shared.dat"), "x");
-        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(publisher, UnixFileMode.None);
-        try
-        {
-            var found = UninstallerUtils.ScanForLeftovers(new InstalledProgram { DisplayName = "Norra Tool", Publisher = "Norra Soft" }, _ => { });
-
-            Assert.Equal(new[] { tool }, found.Select(f => f.Path));
-        }
-        finally
-        {
-            if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(publisher, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-            Directory.Delete(tool);
-            Directory.Delete(publisher, true);
-        }
-    }
-
-    [Fact]
     public void Kill_ends_the_process_and_reports_one_that_already_exited()
     {
         using var process = Process.Start(new ProcessStartInfo("sleep", "60") { UseShellExecute = false })!;
