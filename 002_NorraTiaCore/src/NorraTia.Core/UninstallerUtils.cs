@@ -138,10 +138,11 @@ public static class UninstallerUtils
             Environment.SpecialFolder.LocalApplicationData);
         // Some programs record a shared folder (Program Files, the user profile) or a folder inside Windows (System32)
         // as their install location: never offer that.
-        string[] sharedRoots = programRoots.Concat(dataRoots)
-            .Concat(Folders(Environment.SpecialFolder.Windows, Environment.SpecialFolder.UserProfile)).ToArray();
+        string[] windowsRoots = Folders(Environment.SpecialFolder.Windows);
+        string[] sharedRoots = programRoots.Concat(dataRoots).Concat(windowsRoots)
+            .Concat(Folders(Environment.SpecialFolder.UserProfile)).ToArray();
         string location = program.InstallLocation.Length > 3 && !sharedRoots.Any(r => IsUnder(r, program.InstallLocation))
-            && !Folders(Environment.SpecialFolder.Windows).Any(w => IsUnder(program.InstallLocation, w))
+            && !windowsRoots.Any(w => IsUnder(program.InstallLocation, w))
             ? program.InstallLocation : "";
         if (location.Length > 0 && Directory.Exists(location))
             AddFolder(found, location, "Install folder");
