@@ -20,12 +20,12 @@ namespace NorraTia
     /// Reads, snapshots and restores the HKCU UserChoice associations for media
     /// file types and web protocols.
     /// </summary>
-    public static class UserChoiceHash
+    public static class FileAssociations
     {
         static readonly string snapshotDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorraTia", "backups");
         static readonly string SnapshotFilePath = Path.Combine(snapshotDir, "file-associations-snapshot.txt");
 
-        static readonly string[] ExtensionsToCure = new[] {
+        static readonly string[] TrackedExtensions = new[] {
             ".mid", ".midi", ".kar",
             ".aif", ".aiff", ".aifc", ".au", ".snd", ".cda",
             ".mp3", ".mp2", ".m3a", ".mp3pro", ".abs",
@@ -36,7 +36,7 @@ namespace NorraTia
             ".flac"
         };
 
-        static readonly string[] ProtocolsToCure = new[] { "http", "https", "ms-itunes" };
+        static readonly string[] TrackedProtocols = new[] { "http", "https", "ms-itunes" };
 
         /// <summary>Current Windows UserSid, empty string on failure.</summary>
         public static string GetCurrentUserSid()
@@ -45,12 +45,12 @@ namespace NorraTia
             catch { return string.Empty; }
         }
 
-        /// <summary>每个扩展名 / 协议当前的 ProgId 及其能解析到的应用名。</summary>
+        /// <summary>The current ProgId of each extension / protocol and the app name it resolves to.</summary>
         public static List<AssociationInfo> GetCurrentAssociations()
         {
             List<AssociationInfo> result = new List<AssociationInfo>();
 
-            foreach (string ext in ExtensionsToCure)
+            foreach (string ext in TrackedExtensions)
             {
                 string keyPath = @"Software\Microsoft\Windows\CurrentVersion\Explorer\FileExts\" + ext + @"\UserChoice";
                 string progId = null;
@@ -58,7 +58,7 @@ namespace NorraTia
                 catch { }
                 result.Add(new AssociationInfo { Extension = ext, ProgId = progId ?? string.Empty, AppName = string.IsNullOrEmpty(progId) ? string.Empty : ResolveProgId(progId) });
             }
-            foreach (string proto in ProtocolsToCure)
+            foreach (string proto in TrackedProtocols)
             {
                 string keyPath = @"Software\Microsoft\Windows\Shell\Associations\UrlAssociations\" + proto + @"\UserChoice";
                 string progId = null;

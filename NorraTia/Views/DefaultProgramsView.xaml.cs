@@ -83,9 +83,9 @@ namespace NorraTia.App.Views
 
             await RunAsync("Reading default apps", delegate(System.Threading.CancellationToken token)
             {
-                current = UserChoiceHash.GetCurrentAssociations() ?? new List<AssociationInfo>();
-                snapshot = UserChoiceHash.LoadSnapshot();
-                taken = UserChoiceHash.GetSnapshotDate();
+                current = FileAssociations.GetCurrentAssociations() ?? new List<AssociationInfo>();
+                snapshot = FileAssociations.LoadSnapshot();
+                taken = FileAssociations.GetSnapshotDate();
             });
 
             if (current == null) return;
@@ -138,7 +138,7 @@ namespace NorraTia.App.Views
             try
             {
                 var current = _rows.Select(r => r.Current).ToList();
-                UserChoiceHash.SaveSnapshot(current);
+                FileAssociations.SaveSnapshot(current);
                 Log.Success("Snapshot saved. NorraTia will flag anything that changes from here.");
                 Reload();
             }
@@ -150,7 +150,7 @@ namespace NorraTia.App.Views
 
         private void Restore_Click(object sender, RoutedEventArgs e)
         {
-            var snapshot = UserChoiceHash.LoadSnapshot();
+            var snapshot = FileAssociations.LoadSnapshot();
             if (snapshot == null || snapshot.Count == 0)
             {
                 Prompt.Info("There is no snapshot to restore. Save one first.", "NorraTia");
@@ -174,7 +174,7 @@ namespace NorraTia.App.Views
 
             Log.WriteHeading("Restoring default apps");
             // Restore from the snapshot, but only for the ones that changed.
-            UserChoiceHash.RestoreAssociations(changed.Select(r => r.Snapshot).ToList(), Log.Sink);
+            FileAssociations.RestoreAssociations(changed.Select(r => r.Snapshot).ToList(), Log.Sink);
         }
 
         private void OpenSettings_Click(object sender, RoutedEventArgs e)

@@ -180,7 +180,7 @@ public class ProgramsEnvironmentTests : IClassFixture<ProgramsDataHome>
             {
                 CultureInfo.CurrentCulture = new CultureInfo(writer);
                 DateTime before = DateTime.Now.AddSeconds(-1);
-                UserChoiceHash.SaveSnapshot(new List<AssociationInfo>
+                FileAssociations.SaveSnapshot(new List<AssociationInfo>
                 {
                     new() { Extension = ".mp3", ProgId = "NorraTia.Audio" },
                     new() { Extension = "https", ProgId = "" },
@@ -191,8 +191,8 @@ public class ProgramsEnvironmentTests : IClassFixture<ProgramsDataHome>
                 File.SetLastWriteTime(file, new DateTime(2001, 1, 1));
 
                 CultureInfo.CurrentCulture = new CultureInfo("en-US");
-                DateTime? taken = UserChoiceHash.GetSnapshotDate();
-                var loaded = UserChoiceHash.LoadSnapshot();
+                DateTime? taken = FileAssociations.GetSnapshotDate();
+                var loaded = FileAssociations.LoadSnapshot();
 
                 Assert.NotNull(taken);
                 Assert.InRange(taken!.Value, before, after);
