@@ -184,7 +184,7 @@ namespace NorraTia
             log("Restoring file associations from saved snapshot...");
             log("This works by clearing NorraTia's changes - Windows falls back to whatever program was last selected manually for each type (via 'Open with' or Settings).");
             log(string.Empty);
-            int restoredCount = 0, cleanedCount = 0, noProgramCount = 0;
+            int restoredCount = 0, failedCount = 0, noProgramCount = 0;
 
             foreach (AssociationInfo assoc in associations)
             {
@@ -211,19 +211,19 @@ namespace NorraTia
                         string ext = assoc.Extension.TrimStart('.');
                         if (IsSafeCommandToken(ext) && IsSafeCommandToken(assoc.ProgId))
                         {
-                            string rows = RunProcess("cmd.exe", "/c assoc ." + ext + "=" + assoc.ProgId);
-                            restored = rows != null && !rows.Contains("cannot find");
+                            string output = RunProcess("cmd.exe", "/c assoc ." + ext + "=" + assoc.ProgId);
+                            restored = output != null && !output.Contains("cannot find");
                         }
                     }
                     catch { }
                 }
                 if (restored) { log("  " + assoc.Extension + " -> " + assoc.ProgId); restoredCount++; }
-                else { log("  " + assoc.Extension + " -> could not write back (needs to run as the Owner account, same as Cure)"); cleanedCount++; }
+                else { log("  " + assoc.Extension + " -> could not write back (needs to run as the Owner account, same as Cure)"); failedCount++; }
             }
 
             log(string.Empty);
-            log(string.Format("Done. {0} restored, {1} could not be restored, {2} had no program associated before.", restoredCount, cleanedCount, noProgramCount));
-            if (cleanedCount > 0)
+            log(string.Format("Done. {0} restored, {1} could not be restored, {2} had no program associated before.", restoredCount, failedCount, noProgramCount));
+            if (failedCount > 0)
             {
                 log(string.Empty);
                 log("Some items could not be read back. To fix them manually:");
