@@ -10,7 +10,7 @@ namespace DriveHealth
 
         private int _temperature;
         private string _driveModel;
-        private List<(string Name, int Handles, int Threads, string Path)> _events = new();
+        private List<(string Name, int Handles, int Threads, string Path)> _processes = new();
 
         private long _powerOnHours;
         private long _powerCycles;
@@ -43,10 +43,10 @@ namespace DriveHealth
             get { return _driveModel; }
             set { _driveModel = value; }
         }
-        public List<(string Name, int Handles, int Threads, string Path)> Events
+        public List<(string Name, int Handles, int Threads, string Path)> Processes
         {
-            get { return _events; }
-            set { _events = value; }
+            get { return _processes; }
+            set { _processes = value; }
         }
         public long PowerOnHours
         {
@@ -163,7 +163,7 @@ namespace DriveHealth
             }
         }
 
-        public int ComputeBonusScore
+        public int ComputeErrorScore
         {
             get { return ComputeScore - ComputeBaseScore; }
         }
