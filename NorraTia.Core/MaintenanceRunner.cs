@@ -9,8 +9,8 @@ using App.Resources;
 namespace NorraTia
 {
     /// <summary>
-    /// NorraTia 自动化维护主程序
-    /// 调用此类完成所有维护任务并记录日志
+    /// NorraTia's scheduled maintenance: runs the ticked maintenance tasks
+    /// and writes a log of each run.
     /// </summary>
     public static class MaintenanceRunner
     {
@@ -23,7 +23,7 @@ namespace NorraTia
             StringTable.LookupString11(), StringTable.LookupString207());
 
         private const string TAG = "NorraTia Scheduled Maintenance";
-        // 所有可用任务定义
+        // All tasks that can be scheduled
         public static readonly (string Id, string Title, bool EnabledDefault, string Group)[] AvailableTasks = new[]
         {
             (StringTable.LookupString219(), StringTable.LookupString304(), true,  StringTable.LookupString305()),
@@ -56,7 +56,7 @@ namespace NorraTia
 
                     log(StringTable.LookupString209());
 
-                    // 读取配置
+                    // Read the ticked tasks
                     var enabledTasks = LoadEnabledTasks();
                     if (enabledTasks.Count == 0)
                     {
@@ -85,7 +85,7 @@ namespace NorraTia
             }
             catch (Exception ex)
             {
-                // MaintenanceRunner 级别的异常记录到日志
+                // A failure of the run itself goes to a log in the temp folder
                 try
                 {
                     string exceptionLog = Path.Combine(Path.GetTempPath(), StringTable.LookupString217());
@@ -217,19 +217,19 @@ namespace NorraTia
             return new string((s ?? "").Where(ch => ch != '"' && !char.IsWhiteSpace(ch)).ToArray());
         }
 
-        /// <summary>获取维护程序自身路径</summary>
+        /// <summary>The path of the executable the scheduled task runs.</summary>
         public static string HostExecutablePath()
         {
             try
             {
                 using (var proc = Process.GetCurrentProcess())
                 {
-                    string allExe = proc.MainModule?.FileName;
-                    if (!string.IsNullOrEmpty(allExe) &&
-                        allExe.EndsWith(StringTable.LookupString9(), StringComparison.OrdinalIgnoreCase) &&
-                        !allExe.EndsWith(StringTable.LookupString267(), StringComparison.OrdinalIgnoreCase))
+                    string exePath = proc.MainModule?.FileName;
+                    if (!string.IsNullOrEmpty(exePath) &&
+                        exePath.EndsWith(StringTable.LookupString9(), StringComparison.OrdinalIgnoreCase) &&
+                        !exePath.EndsWith(StringTable.LookupString267(), StringComparison.OrdinalIgnoreCase))
                     {
-                        return allExe;
+                        return exePath;
                     }
                 }
             }
@@ -238,11 +238,11 @@ namespace NorraTia
             return Path.Combine(AppContext.BaseDirectory, StringTable.LookupString268());
         }
 
-        /// <summary>注册每日/每周自动维护计划任务</summary>
+        /// <summary>Registers the daily/weekly scheduled maintenance task.</summary>
         public static void RegisterSchedule(string frequency, string day, string time,
             bool acOnly, bool runMissed, Action<string> log)
         {
-            // 先删除旧的
+            // Remove the old one first
             UnregisterSchedule(_ => { });
 
             string hostExe = HostExecutablePath();
@@ -290,14 +290,14 @@ namespace NorraTia
             }
         }
 
-        /// <summary>删除自动维护计划任务</summary>
+        /// <summary>Removes the scheduled maintenance task.</summary>
         public static void UnregisterSchedule(Action<string> log)
         {
             string args = string.Format(StringTable.LookupString288(), TAG);
             ProcessRunner.Run(StringTable.LookupString283(), args, log, timeoutMs: 15000);
         }
 
-        /// <summary>检查计划任务是否已注册</summary>
+        /// <summary>Whether the scheduled task is registered.</summary>
         public static bool IsScheduled()
         {
             string args = string.Format(StringTable.LookupString289(), TAG);
@@ -305,7 +305,7 @@ namespace NorraTia
             return output.IndexOf(TAG, StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
-        /// <summary>获取计划任务的描述</summary>
+        /// <summary>A description of the scheduled task; null when it is not registered.</summary>
         public static string GetScheduleDescription()
         {
             string args = string.Format(StringTable.LookupString290(), TAG);
@@ -325,7 +325,7 @@ namespace NorraTia
             return parts.Count > 0 ? string.Join(StringTable.LookupString299(), parts) : StringTable.LookupString298();
         }
 
-        /// <summary>获取下次运行时间</summary>
+        /// <summary>The task's next run time.</summary>
         public static string GetNextRunTime()
         {
             string args = string.Format(StringTable.LookupString290(), TAG);
@@ -333,7 +333,7 @@ namespace NorraTia
             return ExtractSchtasksValue(output, StringTable.LookupString294());
         }
 
-        /// <summary>获取上次运行时间</summary>
+        /// <summary>The task's last run time.</summary>
         public static string GetLastRunTime()
         {
             string args = string.Format(StringTable.LookupString290(), TAG);
@@ -352,7 +352,7 @@ namespace NorraTia
             return null;
         }
 
-        /// <summary>从配置文件读取用户勾选的任务</summary>
+        /// <summary>Reads the tasks the user ticked from the config file.</summary>
         public static List<string> LoadEnabledTasks()
         {
             var result = new List<string>();
@@ -360,7 +360,7 @@ namespace NorraTia
             {
                 if (!File.Exists(ConfigPath))
                 {
-                    // 默认推荐的任务
+                    // The recommended tasks by default
                     foreach (var t in AvailableTasks)
                         if (t.EnabledDefault) result.Add(t.Id);
                     return result;
@@ -376,14 +376,14 @@ namespace NorraTia
             }
             catch
             {
-                // 出错则使用默认
+                // On an error, use the defaults
                 foreach (var t in AvailableTasks)
                     if (t.EnabledDefault) result.Add(t.Id);
             }
             return result;
         }
 
-        /// <summary>保存用户勾选的任务到配置文件</summary>
+        /// <summary>Saves the tasks the user ticked to the config file.</summary>
         public static void SaveEnabledTasks(IEnumerable<string> enabledIds)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
@@ -392,7 +392,7 @@ namespace NorraTia
             File.WriteAllLines(ConfigPath, lines, Encoding.UTF8);
         }
 
-        /// <summary>获取日志目录中所有最近的日志文件</summary>
+        /// <summary>The names of the 30 newest log files in the log folder.</summary>
         public static List<string> GetRecentLogs()
         {
             var result = new List<string>();
@@ -411,7 +411,7 @@ namespace NorraTia
             return result;
         }
 
-        /// <summary>获取日志文件路径</summary>
+        /// <summary>The full path of a log file.</summary>
         public static string GetLogPath(string fileName) => Path.Combine(LogDir, fileName);
     }
 }
