@@ -4,7 +4,7 @@ using App.Resources;
 namespace NorraTia
 {
     /// <summary>
-    /// 操作系统版本信息模块
+    /// The Windows version, edition and boot time.
     /// </summary>
     public static class OsInfo
     {

@@ -86,13 +86,13 @@ namespace NorraTia
             return "virustotal.ini next to NorraTia.exe: " + PortablePath();
         }
 
-        static string ReadPortableValue(string path, string section, string key) // 从可移植配置文件读取指定段落和键的值
+        static string ReadPortableValue(string path, string section, string key) // Reads the value of a key in a section of the portable ini file
         {
             string[] lines;
             try { lines = File.ReadAllLines(path); }
             catch { return null; }
 
-            bool currentSection = false; // 标记当前段落是否为目标段落（忽略大小写）
+            bool currentSection = false; // Whether the current section is the wanted one (case-insensitive)
             foreach (string raw in lines)
             {
                 string line = raw.Trim();
