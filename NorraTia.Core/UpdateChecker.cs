@@ -54,35 +54,35 @@ namespace NorraTia
         public static UpdateInfo Parse(string body)
         {
             if (string.IsNullOrEmpty(body)) return null;
-            string latest = Top(body, "latest");
+            string latest = StringValue(body, "latest");
             if (string.IsNullOrEmpty(latest)) return null;
 
             UpdateInfo info = new UpdateInfo();
             info.LatestVersion = latest;
-            info.DownloadPage = Top(body, "download_page");
+            info.DownloadPage = StringValue(body, "download_page");
 
-            string setupBlock = Pair(body, "setup");
-            string portableBlock = Pair(body, "portable");
-            info.SetupUrl = Top(setupBlock, "url");
-            info.PortableUrl = Top(portableBlock, "url");
-            info.Sha256 = Top(setupBlock, "sha256");
+            string setupBlock = Block(body, "setup");
+            string portableBlock = Block(body, "portable");
+            info.SetupUrl = StringValue(setupBlock, "url");
+            info.PortableUrl = StringValue(portableBlock, "url");
+            info.Sha256 = StringValue(setupBlock, "sha256");
 
             long size;
-            if (long.TryParse(Top(setupBlock, "size_bytes"), out size)) info.SizeBytes = size;
+            if (long.TryParse(StringValue(setupBlock, "size_bytes"), out size)) info.SizeBytes = size;
             return info;
         }
 
-        /// <summary>Returns the contents of the { ... } block named by prefix.</summary>
-        static string Pair(string text, string prefix)
+        /// <summary>Returns the contents of the { ... } block named by key.</summary>
+        static string Block(string text, string key)
         {
             if (string.IsNullOrEmpty(text)) return null;
-            Match m = Regex.Match(text, "\"" + prefix + @"""\s*[:=]?\s*\{([^}]*)\}");
+            Match m = Regex.Match(text, "\"" + key + @"""\s*[:=]?\s*\{([^}]*)\}");
             if (!m.Success) return null;
             return m.Groups[1].Value;
         }
 
         /// <summary>Reads the value stored under key.</summary>
-        static string Top(string text, string key)
+        static string StringValue(string text, string key)
         {
             if (string.IsNullOrEmpty(text)) return null;
             Match m = Regex.Match(text, "\"" + key + @"""\s*[:=]\s*""(.*?)""");
