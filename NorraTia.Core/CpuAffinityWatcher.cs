@@ -103,8 +103,7 @@ namespace NorraTia
                 proc.ProcessorAffinity = (IntPtr)profile.AffinityMask;
             if (!string.IsNullOrEmpty(profile.Priority))
             {
-                var pri = ParsePriority(profile.Priority);
-                proc.PriorityClass = pri;
+                proc.PriorityClass = ParsePriority(profile.Priority);
             }
         }
 

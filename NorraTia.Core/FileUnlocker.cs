@@ -99,8 +99,7 @@ namespace NorraTia
                         continue;
 
                     uint needed = 0, count = 0, reason = 0;
-                    var temp = RmGetList(handle, out needed, ref count, null, ref reason);
-                    if (temp != 234 /* ERROR_MORE_DATA */) continue;
+                    if (RmGetList(handle, out needed, ref count, null, ref reason) != 234 /* ERROR_MORE_DATA */) continue;
 
                     var info = new ProcessInfo[needed];
                     count = needed;
