@@ -101,19 +101,19 @@ namespace NorraTia
             var issues = new List<RegistryIssue>();
             try
             {
-                var clsidKey = Registry.ClassesRoot;
-                var progIds = clsidKey.GetSubKeyNames();
+                var classesRoot = Registry.ClassesRoot;
+                var progIds = classesRoot.GetSubKeyNames();
                 foreach (var progId in progIds)
                 {
                     try
                     {
                         if (!progId.StartsWith(StringTable.LookupString178())) continue;
-                        using var sub = clsidKey.OpenSubKey(progId);
+                        using var sub = classesRoot.OpenSubKey(progId);
                         if (sub == null) continue;
                         var defaultValue = sub.GetValue(null) as string;
                         if (string.IsNullOrEmpty(defaultValue)) continue;
 
-                        using var inproc = clsidKey.OpenSubKey(defaultValue);
+                        using var inproc = classesRoot.OpenSubKey(defaultValue);
                         if (inproc == null)
                         {
                             if (!HasSubKeyWithWriteAccess(StringTable.GetString709() + progId)) continue;
@@ -184,10 +184,10 @@ namespace NorraTia
         }
 
         // extracts a file path from a command-like value
-        private static string ResolveCommandPath(string progId)
+        private static string ResolveCommandPath(string command)
         {
-            if (string.IsNullOrEmpty(progId)) return null;
-            string trimmed = progId.Trim();
+            if (string.IsNullOrEmpty(command)) return null;
+            string trimmed = command.Trim();
             trimmed = System.Environment.ExpandEnvironmentVariables(trimmed);
             trimmed = ExtractExecutablePath(trimmed);
             if (trimmed == null || File.Exists(trimmed)) return trimmed;
