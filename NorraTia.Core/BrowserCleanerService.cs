@@ -26,7 +26,7 @@ namespace NorraTia.Services
 
     public static class BrowserCleanerService
     {
-        static readonly (string Name, string Vendor, string Process)[] KnownBrowsers =
+        static readonly (string Name, string UserDataPath, string Process)[] KnownBrowsers =
         {
             ("Chrome",      @"Google\Chrome\User Data",                       "chrome"),
             ("Edge",        @"Microsoft\Edge\User Data",                      "msedge"),
@@ -42,9 +42,9 @@ namespace NorraTia.Services
         {
             List<BrowserProfile> profiles = new List<BrowserProfile>();
 
-            foreach (var (browserName, vendorPath, _) in KnownBrowsers)
+            foreach (var (browserName, userDataPath, _) in KnownBrowsers)
             {
-                string userData = System.IO.Path.Combine(LocalAppData, vendorPath);
+                string userData = System.IO.Path.Combine(LocalAppData, userDataPath);
                 if (!Directory.Exists(userData)) continue;
                 foreach (string dir in Directory.GetDirectories(userData))
                 {
