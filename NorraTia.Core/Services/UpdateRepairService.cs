@@ -7,8 +7,8 @@ using System.ServiceProcess;
 
 public static class UpdateRepairService
 {
-    private static readonly string[] akx = { StringTable.StringAt900(), StringTable.StringAt902(), StringTable.StringAt905(), StringTable.StringAt907() };
-    private static readonly string[] aky = { StringTable.Uy(),StringTable.TK(),StringTable.UZ(),StringTable.TP(),StringTable.To(),StringTable.Tk(),StringTable.TL(),StringTable.Tm(),StringTable.Uz(),StringTable.Tl(),StringTable.TM(),StringTable.TJ(),StringTable.Tn(),StringTable.TN(),StringTable.uA(),StringTable.ua(),StringTable.uB(),StringTable.ub(),StringTable.uC(),StringTable.uc(),StringTable.Ti(),StringTable.TI(),StringTable.Tj(),StringTable.TO(),StringTable.uD(),StringTable.ud(),StringTable.uE(),StringTable.ue(),StringTable.uF(),StringTable.uf(),StringTable.uG(),StringTable.ug() };
+    private static readonly string[] UpdateServices = { StringTable.StringAt900(), StringTable.StringAt902(), StringTable.StringAt905(), StringTable.StringAt907() };
+    private static readonly string[] UpdateDlls = { StringTable.Uy(),StringTable.TK(),StringTable.UZ(),StringTable.TP(),StringTable.To(),StringTable.Tk(),StringTable.TL(),StringTable.Tm(),StringTable.Uz(),StringTable.Tl(),StringTable.TM(),StringTable.TJ(),StringTable.Tn(),StringTable.TN(),StringTable.uA(),StringTable.ua(),StringTable.uB(),StringTable.ub(),StringTable.uC(),StringTable.uc(),StringTable.Ti(),StringTable.TI(),StringTable.Tj(),StringTable.TO(),StringTable.uD(),StringTable.ud(),StringTable.uE(),StringTable.ue(),StringTable.uF(),StringTable.uf(),StringTable.uG(),StringTable.ug() };
 
     public static UpdateDiagnostics Diagnose()
     {
@@ -62,7 +62,7 @@ public static class UpdateRepairService
     public static void ResetComponents(Action<string> log)
     {
         log(StringTable.UH());
-        foreach (var svc in akx)
+        foreach (var svc in UpdateServices)
             _ = ProcessRunner.Run(StringTable.rC(),
                 StringTable.sw() + svc + StringTable.sX(), log);
 
@@ -75,7 +75,7 @@ public static class UpdateRepairService
             log);
 
         log(StringTable.UJ());
-        foreach (var svc in akx)
+        foreach (var svc in UpdateServices)
             _ = ProcessRunner.Run(StringTable.rC(),
                 StringTable.rc() + svc, log);
     }
@@ -137,13 +137,13 @@ public static class UpdateRepairService
     public static void ReregisterDlls(Action<string> log)
     {
         int ok = 0;
-        foreach (var m in aky)
+        foreach (var m in UpdateDlls)
             if (ProcessRunner.Run(StringTable.TE(),
                 StringTable.Te() + m, _ => { }, 15000) == 0) ok++;
         log(StringTable.TF()
             + ok
             + StringTable.SP()
-            + aky.Length
+            + UpdateDlls.Length
             + StringTable.Uo());
     }
 
