@@ -1,6 +1,3 @@
-using System.Management;
-using NorraTia.Services;
-
 namespace NorraTia.Services;
 
 /// <summary>Battery health details.</summary>

@@ -1,5 +1,3 @@
-using NorraTia.Services;
-
 namespace NorraTia.Services;
 
 public static class JunkCleanerService

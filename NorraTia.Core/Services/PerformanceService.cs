@@ -1,5 +1,4 @@
 using System.ServiceProcess;
-using NorraTia.Services;
 
 namespace NorraTia.Services;
 
