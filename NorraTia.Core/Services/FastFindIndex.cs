@@ -17,7 +17,7 @@ public sealed class FoundFile
     public DateTime Modified { get; set; }
 }
 
-/// <summary>Options that control how a junk search is run.</summary>
+/// <summary>Options that control how a FastFindIndex search is run.</summary>
 public sealed class FastFindOptions
 {
     public bool IncludeFiles = true;
