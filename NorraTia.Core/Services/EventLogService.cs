@@ -173,8 +173,7 @@ public static class EventLogService
             e.StopName = "Kernel power loss (unexpected shutdown)";
         }
 
-        var parms = Regex.Matches(msg ?? "", @"0x[0-9A-F]{10,16}", RegexOptions.IgnoreCase).Cast<Match>().Select(x => x.Value).Take(4).ToArray();
-        e.Parameters = parms;
+        e.Parameters = Regex.Matches(msg ?? "", @"0x[0-9A-F]{10,16}", RegexOptions.IgnoreCase).Select(x => x.Value).Take(4).ToArray();
 
         var dump = Regex.Match(msg ?? "", @"[A-Z]:\\[^\r\n]+\.dmp", RegexOptions.IgnoreCase);
         if (dump.Success) e.DumpFile = dump.Value;
