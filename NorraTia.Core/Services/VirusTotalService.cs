@@ -12,7 +12,7 @@ namespace NorraTia.Services;
 public static class VirusTotalService
 {
     private const string FilesEndpoint = "https://www.virustotal.com/api/v3/files/";
-    private const string UploadInfoEndpoint = "https://www.virustotal.com/api/v3/files";
+    private const string UploadEndpoint = "https://www.virustotal.com/api/v3/files";
     private const string UploadUrlEndpoint = "https://www.virustotal.com/api/v3/files/upload_url";
     private const string AnalysesEndpoint = "https://www.virustotal.com/api/v3/analyses/";
 
@@ -151,7 +151,7 @@ public static class VirusTotalService
 
         try
         {
-            string? uploadUrl = UploadInfoEndpoint;
+            string? uploadUrl = UploadEndpoint;
             if (size > LargeFileThreshold)
             {
                 progress?.Invoke("Requesting a large-file upload URL…");
@@ -318,7 +318,7 @@ public static class VirusTotalService
             @"""category""\s*:\s*""(?<category>malicious|suspicious)""[^{}]*?""engine_name""\s*:\s*""(?<engine>[^""]+)""[^{}]*?""result""\s*:\s*""(?<threat>[^""]*)"""))
         {
             var engine = m3.Groups["engine"].Value;
-            if (!result.Detections.Any(d => d.Item1 == engine))
+            if (!result.Detections.Any(d => d.Engine == engine))
                 result.Detections.Add((engine, m3.Groups["threat"].Value));
         }
     }
