@@ -80,7 +80,7 @@ public partial class DashboardView : SectionView
         AttentionHeading.Visibility = Visibility.Collapsed;
 
         int score = 0;
-        List<(string Name, int Points, int Max, string Note)>? checks = null;
+        List<(string Name, int Possible, int Awarded, string Detail)>? checks = null;
 
         long freeBytes = 0, totalBytes = 0, junkBytes = 0;
         int startupCount = 0, crashCount = 0, driverIssues = 0;
@@ -185,17 +185,17 @@ public partial class DashboardView : SectionView
     }
 
     /// <summary>Turns the score breakdown and other calculated findings into clickable to-do rows.</summary>
-    private void BuildAttention(List<(string Name, int Points, int Max, string Note)> checks,
+    private void BuildAttention(List<(string Name, int Possible, int Awarded, string Detail)> checks,
         long junkBytes, int startupCount, int crashCount, int driverIssues, double freePercent)
     {
         AttentionHost.Children.Clear();
 
         var items = new List<(string Text, string Action, string Target)>();
 
-        foreach (var c in checks.Where(c => c.Max < c.Points))
+        foreach (var c in checks.Where(c => c.Awarded < c.Possible))
         {
             var target = TargetFor(c.Name);
-            items.Add(($"{c.Name} — {c.Note}", "Open", target));
+            items.Add(($"{c.Name} — {c.Detail}", "Open", target));
         }
 
         if (junkBytes > 2L << 30)
