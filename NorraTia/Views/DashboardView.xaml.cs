@@ -261,9 +261,9 @@ public partial class DashboardView : SectionView
         };
         label.SetResourceReference(TextBlock.ForegroundProperty, "TextPrimaryBrush");
 
-        var have = new StackPanel { Orientation = Orientation.Horizontal };
-        have.Children.Add(icon);
-        have.Children.Add(label);
+        var message = new StackPanel { Orientation = Orientation.Horizontal };
+        message.Children.Add(icon);
+        message.Children.Add(label);
 
         var button = new Button
         {
@@ -276,7 +276,7 @@ public partial class DashboardView : SectionView
         button.Click += (_, _) => MainWindow.Instance.Navigate(target);
         Grid.SetColumn(button, 1);
 
-        grid.Children.Add(have);
+        grid.Children.Add(message);
         grid.Children.Add(button);
 
         var border = new Border
