@@ -96,7 +96,7 @@ public partial class DiskSpaceView : SectionView
         node.Loaded = true;
 
         List<FolderUsage>? children = null;
-        await Task_Run(() => children = FileScanService.GetChildFolders(node.Path, default));
+        await RunInBackground(() => children = FileScanService.GetChildFolders(node.Path, default));
         node.Children.Clear();
         if (children is null) return;
         foreach (var c in children)
@@ -111,7 +111,7 @@ public partial class DiskSpaceView : SectionView
         }
     }
 
-    private static async Task Task_Run(Action action)
+    private static async Task RunInBackground(Action action)
     {
         using var busy = BusyCursor.Show();
         await Task.Run(() => { try { action(); } catch { } });
