@@ -4,7 +4,7 @@ using System.Windows.Controls;
 namespace NorraTia.App.Controls;
 
 /// <summary>An icon, a title and a line of explanation that reads as one clickable area – the unit of
-/// the simple-mode home screen.</summary>
+/// the dashboard's shortcuts and of the tile panels in the tool views.</summary>
 public partial class ActionTile : UserControl
 {
     public ActionTile()
