@@ -72,7 +72,7 @@ public partial class DiskSpaceView : SectionView
 
         if (folders is null) return; // cancelled or failed
 
-        var top = folders!.Select(f => new FolderNode
+        var top = folders.Select(f => new FolderNode
         {
             Path = f.Path,
             Name = f.Name,
@@ -81,7 +81,7 @@ public partial class DiskSpaceView : SectionView
         }).ToList();
         FolderTree.ItemsSource = top;
 
-        TopFolders.ItemsSource = folders!.Take(10).Select(f => new { f.Name, Size = Format.Bytes(f.Size) }).ToList();
+        TopFolders.ItemsSource = folders.Take(10).Select(f => new { f.Name, Size = Format.Bytes(f.Size) }).ToList();
         LargeFiles.ItemsSource = (files ?? new List<LargeFile>()).Select(f => new FileRow { File = f }).ToList();
 
         UpdateUsageBar(drive);
