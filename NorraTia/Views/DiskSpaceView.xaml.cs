@@ -72,7 +72,7 @@ public partial class DiskSpaceView : SectionView
 
         if (folders is null) return; // cancelled or failed
 
-        var top = folders!.Select(f => new FolderNode
+        var top = folders.Select(f => new FolderNode
         {
             Path = f.Path,
             Name = f.Name,
@@ -81,7 +81,7 @@ public partial class DiskSpaceView : SectionView
         }).ToList();
         FolderTree.ItemsSource = top;
 
-        TopFolders.ItemsSource = folders!.Take(10).Select(f => new { f.Name, Size = Format.Bytes(f.Size) }).ToList();
+        TopFolders.ItemsSource = folders.Take(10).Select(f => new { f.Name, Size = Format.Bytes(f.Size) }).ToList();
         LargeFiles.ItemsSource = (files ?? new List<LargeFile>()).Select(f => new FileRow { File = f }).ToList();
 
         UpdateUsageBar(drive);
@@ -96,7 +96,7 @@ public partial class DiskSpaceView : SectionView
         node.Loaded = true;
 
         List<FolderUsage>? children = null;
-        await Task_Run(() => children = FileScanService.GetChildFolders(node.Path, default));
+        await RunInBackground(() => children = FileScanService.GetChildFolders(node.Path, default));
         node.Children.Clear();
         if (children is null) return;
         foreach (var c in children)
@@ -111,7 +111,7 @@ public partial class DiskSpaceView : SectionView
         }
     }
 
-    private static async Task Task_Run(Action action)
+    private static async Task RunInBackground(Action action)
     {
         using var busy = BusyCursor.Show();
         await Task.Run(() => { try { action(); } catch { } });
