@@ -92,12 +92,12 @@ public partial class HealthView : SectionView
     // share of the circumference.
     void UpdateRing()
     {
-        double thickness = ScoreRing.ActualWidth > 0
+        double diameter = ScoreRing.ActualWidth > 0
             ? Math.Min(ScoreRing.ActualWidth, ScoreRing.ActualHeight) - ScoreRing.StrokeThickness
             : 0;
-        if (thickness <= 0) return;
+        if (diameter <= 0) return;
 
-        double circle = Math.PI * 2 * (thickness / 2);
+        double circle = Math.PI * 2 * (diameter / 2);
         double progress = circle * Math.Max(0, Math.Min(100, _score)) / 100.0;
 
         // Dash lengths are in stroke-thickness units: the filled part, then the rest as a gap.
