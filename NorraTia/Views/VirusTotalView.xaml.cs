@@ -167,7 +167,7 @@ public partial class VirusTotalView : SectionView
         try { size = new FileInfo(path).Length; }
         catch (Exception ex) { Prompt.Error("Could not read that file:\n\n" + ex.Message); return; }
 
-        if (size > 650L * 1024 * 1024)
+        if (size > VirusTotalService.MaxUploadBytes)
         {
             Prompt.Info("VirusTotal accepts uploads up to 650 MB. This file is bigger than that, so it can only be checked by hash.");
             return;
