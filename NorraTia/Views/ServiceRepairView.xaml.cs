@@ -25,10 +25,9 @@ public partial class ServiceRepairView : SectionView
     {
         foreach (var (name, services) in ServiceRepairService.ResetGroups)
         {
-            var captured = name;
             AddTile(GroupHost, "\uE713", name,
                 $"Restores {Format.Count(services.Length, "service")} to their known-good start type.",
-                () => ResetGroup(captured), width: 232);
+                () => ResetGroup(name), width: 232);
         }
 
         AddTile(PermissionHost, "\uEA18", "Reset the security policy",
