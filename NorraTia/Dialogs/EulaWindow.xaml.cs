@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Windows;
-using System.Windows.Controls;
 using NorraTia.App.Infrastructure;
 
 namespace NorraTia.App.Dialogs
@@ -40,8 +39,7 @@ namespace NorraTia.App.Dialogs
             doc.FontSize = DocViewer.FontSize;
             DocViewer.Document = doc;
 
-            var version = Eula.Version;
-            FootnoteText.Text = $"Revision: {version}. The current agreement is always at product-site.example/eula.php.";
+            FootnoteText.Text = $"Revision: {Eula.Version}. The current agreement is always at product-site.example/eula.php.";
 
             if (reviewOnly)
             {
@@ -53,7 +51,7 @@ namespace NorraTia.App.Dialogs
 
             // Focus the main button so the window can be answered from the
             // keyboard alone.
-            Loaded += (_, __) => (reviewOnly ? (Button)DeclineButton : AcceptButton).Focus();
+            Loaded += (_, __) => (reviewOnly ? DeclineButton : AcceptButton).Focus();
         }
 
         private void Accept_Click(object sender, RoutedEventArgs e)
