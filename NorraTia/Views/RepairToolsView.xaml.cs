@@ -90,7 +90,7 @@ namespace NorraTia.App.Views
  return;
  }
 
- Utility startup = selected.FirstOrDefault(u => u.Method == (Func<Action<string>, RepairResult>)RepairUtilities.ManageStartupPrograms);
+ Utility startup = selected.FirstOrDefault(u => u.Method == RepairUtilities.ManageStartupPrograms);
  if (startup != null)
  {
  selected.Remove(startup);
@@ -100,7 +100,7 @@ namespace NorraTia.App.Views
 
  bool restorePoint = RestorePointCheck.IsChecked == true;
  if (restorePoint)
- selected.RemoveAll(u => u.Method == (Func<Action<string>, RepairResult>)RepairUtilities.CreateRestorePoint);
+ selected.RemoveAll(u => u.Method == RepairUtilities.CreateRestorePoint);
 
  Log.Clear();
  Log.WriteHeading("Running " + Format.Count(selected.Count, "repair"));
