@@ -1,12 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.CodeDom.Compiler;
-using System.ComponentModel;
-using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Threading;
@@ -443,16 +439,14 @@ namespace NorraTia.App.Views
             }
 
             Log.Write(Format.Count(issues.Count, "issue") + " found.");
-            foreach (System.Linq.IGrouping<string, RegistryIssue> group in issues.GroupBy(i => i.Category).OrderByDescending(g => g.Count()))
+            foreach (IGrouping<string, RegistryIssue> group in issues.GroupBy(i => i.Category).OrderByDescending(g => g.Count()))
                 Log.Muted("  " + group.Key + ": " + group.Count());
 
             Log.Muted("Exporting the affected keys…");
             RegistryBackup.ExportKeys(issues.Select(i => i.KeyPath).Where(p => !String.IsNullOrEmpty(p)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray(), Log.Sink);
             token.ThrowIfCancellationRequested();
 
-            (Int32 removed, Int32 failed) clean = RegistryScannerUtils.CleanIssues(issues, s => { });
-            removed = clean.removed;
-            failed  = clean.failed;
+            (removed, failed) = RegistryScannerUtils.CleanIssues(issues, s => { });
 
             stage.Outcome = Format.Count(removed, "entry", "entries") + " removed";
             Log.Success("Removed " + Format.Count(removed, "entry", "entries") +
