@@ -28,7 +28,7 @@ namespace NorraTia.App.Views
             public CheckBox Include;
             public TextBlock Glyph;
             public TextBlock Result;
-            public String Outcome;
+            public string Outcome;
             public bool Wanted => Include.IsChecked == true;
         }
 
@@ -61,7 +61,7 @@ namespace NorraTia.App.Views
             ScoreRing.SizeChanged += delegate { UpdateRing(); }; // the ring starts Collapsed, so it has no size until first shown
         }
 
-        protected override void OnBusyChanged(Boolean busy)
+        protected override void OnBusyChanged(bool busy)
         {
             StartButton.IsEnabled       = !busy;
             CancelButton.IsEnabled      = busy;
@@ -146,7 +146,7 @@ namespace NorraTia.App.Views
             _stages.Add(new Stage { Id = id, Title = title, Include = include, Glyph = glyph, Result = result });
         }
 
-        private void SetStageState(Stage stage, StageState state, String result = null) => OnUi(() =>
+        private void SetStageState(Stage stage, StageState state, string result = null) => OnUi(() =>
         {
             switch (state)
             {
@@ -180,7 +180,7 @@ namespace NorraTia.App.Views
             }
         });
 
-        private Stage Find(String id) => _stages.FirstOrDefault(s => s.Id == id);
+        private Stage Find(string id) => _stages.FirstOrDefault(s => s.Id == id);
 
         #endregion
         #region Running
@@ -220,12 +220,12 @@ namespace NorraTia.App.Views
             foreach (MetricTile tile in new[] { _freed, _registry, _security }) tile.SetPending();
 
             long   freedBytes     = 0;
-            Int32  registryRemoved = 0;
-            Int32  registryFailed  = 0;
-            Int32  securityBad     = 0;
-            Int32  securityWarn    = 0;
-            Int32  securityTotal   = 0;
-            Boolean canceled       = false;
+            int    registryRemoved = 0;
+            int    registryFailed  = 0;
+            int    securityBad     = 0;
+            int    securityWarn    = 0;
+            int    securityTotal   = 0;
+            bool   canceled       = false;
 
             await RunAsync("Running the tune-up", token =>
             {
@@ -299,7 +299,7 @@ namespace NorraTia.App.Views
 
             if (Find("security").Outcome != null)
             {
-                Int32 needsAttention = securityBad + securityWarn;
+                int needsAttention = securityBad + securityWarn;
                 _security.Set(needsAttention.ToString(),
                               securityBad > 0 ? MetricState.Bad : securityWarn > 0 ? MetricState.Warning : MetricState.Good,
                               needsAttention == 0 ? "all " + securityTotal + " checks passed"
@@ -310,9 +310,9 @@ namespace NorraTia.App.Views
             ShowVerdict(canceled, freedBytes, registryRemoved, securityBad + securityWarn);
         }
 
-        private String BuildConfirmation(List<Stage> wanted)
+        private string BuildConfirmation(List<Stage> wanted)
         {
-            List<String> steps = new List<String>();
+            List<string> steps = new List<string>();
             foreach (Stage stage in wanted)
             {
                 switch (stage.Id)
@@ -327,11 +327,11 @@ namespace NorraTia.App.Views
                 }
             }
 
-            return "NorraTia will:\n\n" + String.Join("\n", steps) +
+            return "NorraTia will:\n\n" + string.Join("\n", steps) +
                    "\n\nNo programs are uninstalled and no Windows settings are changed. Deleted files cannot be recovered.";
         }
 
-        private void ShowVerdict(Boolean canceled, long freedBytes, Int32 registryRemoved, Int32 securityAttention)
+        private void ShowVerdict(bool canceled, long freedBytes, int registryRemoved, int securityAttention)
         {
             if (canceled)
             {
@@ -341,12 +341,12 @@ namespace NorraTia.App.Views
                 return;
             }
 
-            List<String> remarks = new List<String>();
+            List<string> remarks = new List<string>();
             if (freedBytes > 0) remarks.Add(Format.Bytes(freedBytes) + " freed");
             if (registryRemoved > 0) remarks.Add(Format.Count(registryRemoved, "registry entry", "registry entries") + " removed");
 
             HeadlineText.Text = "Tune-up finished";
-            VerdictText.Text  = (remarks.Count > 0 ? String.Join(", ", remarks) + ". "
+            VerdictText.Text  = (remarks.Count > 0 ? string.Join(", ", remarks) + ". "
                                                    : _stages.Any(s => s.Wanted && s.Outcome == null) ? "Some jobs failed — see the log. " : "Nothing needed clearing. ") +
                                 (securityAttention > 0
                                     ? Format.Count(securityAttention, "security check") + " worth a look — open the Security Audit section for the detail."
@@ -390,8 +390,8 @@ namespace NorraTia.App.Views
                 return 0;
             }
 
-            List<String> running = BrowserCleanerService.RunningBrowsers(profiles).ToList();
-            if (running.Count > 0) Log.Warn(String.Join(", ", running) + " running — files in use will be skipped.");
+            List<string> running = BrowserCleanerService.RunningBrowsers(profiles).ToList();
+            if (running.Count > 0) Log.Warn(string.Join(", ", running) + " running — files in use will be skipped.");
 
             List<BrowserDataKind> kinds = BrowserCleanerService.GetDataKinds().Where(k => k.DefaultOn).ToList();
 
@@ -411,7 +411,7 @@ namespace NorraTia.App.Views
             return freed;
         }
 
-        private void RunRegistry(CancellationToken token, Stage stage, out Int32 removed, out Int32 failed)
+        private void RunRegistry(CancellationToken token, Stage stage, out int removed, out int failed)
         {
             removed = 0;
             failed  = 0;
@@ -426,7 +426,7 @@ namespace NorraTia.App.Views
 
             token.ThrowIfCancellationRequested();
 
-            Boolean[] all = new Boolean[RegistryScannerUtils.Categories.Length];
+            bool[] all = new bool[RegistryScannerUtils.Categories.Length];
             Array.Fill(all, true);
             List<RegistryIssue> issues = RegistryScannerUtils.RunScan(all, s => { });
             token.ThrowIfCancellationRequested();
@@ -443,7 +443,7 @@ namespace NorraTia.App.Views
                 Log.Muted("  " + group.Key + ": " + group.Count());
 
             Log.Muted("Exporting the affected keys…");
-            RegistryBackup.ExportKeys(issues.Select(i => i.KeyPath).Where(p => !String.IsNullOrEmpty(p)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray(), Log.Sink);
+            RegistryBackup.ExportKeys(issues.Select(i => i.KeyPath).Where(p => !string.IsNullOrEmpty(p)).Distinct(StringComparer.OrdinalIgnoreCase).ToArray(), Log.Sink);
             token.ThrowIfCancellationRequested();
 
             (removed, failed) = RegistryScannerUtils.CleanIssues(issues, s => { });
@@ -453,7 +453,7 @@ namespace NorraTia.App.Views
                         (failed > 0 ? ", " + failed + " could not be removed." : "."));
         }
 
-        private void RunSecurity(Stage stage, out Int32 total, out Int32 bad, out Int32 warn)
+        private void RunSecurity(Stage stage, out int total, out int bad, out int warn)
         {
             Log.WriteHeading("Security Audit");
 
@@ -464,13 +464,13 @@ namespace NorraTia.App.Views
 
             foreach (SecurityCheck check in checks)
             {
-                String line = check.Name + ": " + check.Value;
+                string line = check.Name + ": " + check.Value;
                 if (check.Level == SecurityLevel.Bad)      Log.Error(line);
                 else if (check.Level == SecurityLevel.Warning) Log.Warn(line);
                 else                                          Log.Muted(line);
             }
 
-            Int32 needsAttention = bad + warn;
+            int needsAttention = bad + warn;
             stage.Outcome = needsAttention == 0 ? "All " + total + " checks passed"
                                                 : Format.Count(needsAttention, "finding") + " of " + total;
 
@@ -481,12 +481,12 @@ namespace NorraTia.App.Views
         {
             Log.WriteHeading("Health Score");
 
-            (Int32 score, List<(String category, Int32 max, Int32 earned, String detail)> breakdown) result =
+            (int score, List<(string category, int max, int earned, string detail)> breakdown) result =
                 HealthScoreCalculator.Calculate();
 
             foreach (var row in result.breakdown)
             {
-                String line = row.category + ": " + row.earned + "/" + row.max + (String.IsNullOrEmpty(row.detail) ? "" : " — " + row.detail);
+                string line = row.category + ": " + row.earned + "/" + row.max + (string.IsNullOrEmpty(row.detail) ? "" : " — " + row.detail);
                 if (row.earned == row.max) Log.Muted(line); else Log.Warn(line);
             }
 
@@ -496,13 +496,13 @@ namespace NorraTia.App.Views
             OnUi(() => ApplyScore(result.score));
         }
 
-        private void ApplyScore(Int32 score)
+        private void ApplyScore(int score)
         {
             _score = score;
             ScoreText.Text       = score.ToString();
             ScoreRing.Visibility = Visibility.Visible;
 
-            String brush = score >= 80 ? "SuccessBrush" : score >= 50 ? "WarningBrush" : "DangerBrush";
+            string brush = score >= 80 ? "SuccessBrush" : score >= 50 ? "WarningBrush" : "DangerBrush";
             ScoreText.SetResourceReference(TextBlock.ForegroundProperty, brush);
             ScoreRing.SetResourceReference(Shape.StrokeProperty, brush);
 
@@ -514,13 +514,13 @@ namespace NorraTia.App.Views
         {
             if (_score < 0) return;
 
-            Double diameter = Math.Min(ScoreRing.ActualWidth, ScoreRing.ActualHeight) - ScoreRing.StrokeThickness;
+            double diameter = Math.Min(ScoreRing.ActualWidth, ScoreRing.ActualHeight) - ScoreRing.StrokeThickness;
             if (diameter <= 0) return;
 
-            Double radius   = diameter / 2;
-            Double full     = 2 * Math.PI * radius;
-            Double filled   = full * Math.Max(0, Math.Min(100, _score)) / 100;
-            Double stroke   = ScoreRing.StrokeThickness;
+            double radius   = diameter / 2;
+            double full     = 2 * Math.PI * radius;
+            double filled   = full * Math.Max(0, Math.Min(100, _score)) / 100;
+            double stroke   = ScoreRing.StrokeThickness;
 
             ScoreRing.StrokeDashArray = new DoubleCollection { filled / stroke, Math.Max(0.0001, (full - filled) / stroke) };
         }
