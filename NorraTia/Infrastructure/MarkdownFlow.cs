@@ -11,7 +11,7 @@ namespace NorraTia.App.Infrastructure;
 /// </summary>
 public static class MarkdownFlow
 {
-    private static readonly Regex ListItem = new(@"^\s*(?:[-*+]|\d+[.)])\s+(.*)$");
+    private static readonly Regex ListItemPattern = new(@"^\s*(?:[-*+]|\d+[.)])\s+(.*)$");
 
     public static FlowDocument Build(string markdown)
     {
@@ -22,7 +22,7 @@ public static class MarkdownFlow
         foreach (var raw in markdown.Replace("\r\n", "\n").Split('\n'))
         {
             var line = raw.Trim();
-            var item = ListItem.Match(raw);
+            var item = ListItemPattern.Match(raw);
 
             if (line.Length == 0)
             {
