@@ -22,7 +22,7 @@ namespace NorraTia
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             StringTable.LookupString11(), StringTable.LookupString207());
 
-        private const string TAG = "NorraTia Scheduled Maintenance";
+        private const string TaskName = "NorraTia Scheduled Maintenance";
         // All tasks that can be scheduled
         public static readonly (string Id, string Title, bool EnabledDefault, string Group)[] AvailableTasks = new[]
         {
@@ -257,7 +257,7 @@ namespace NorraTia
 
             var args = new StringBuilder();
             args.Append(StringTable.LookupString272());
-            args.AppendFormat(StringTable.LookupString273(), TAG);
+            args.AppendFormat(StringTable.LookupString273(), TaskName);
             args.AppendFormat(StringTable.LookupString275(), hostExe);
             args.AppendFormat(StringTable.LookupString276(), schtasksFreq);
             args.AppendFormat(StringTable.LookupString277(), SanitizeScheduleArg(time));
@@ -293,24 +293,24 @@ namespace NorraTia
         /// <summary>Removes the scheduled maintenance task.</summary>
         public static void UnregisterSchedule(Action<string> log)
         {
-            string args = string.Format(StringTable.LookupString288(), TAG);
+            string args = string.Format(StringTable.LookupString288(), TaskName);
             ProcessRunner.Run(StringTable.LookupString283(), args, log, timeoutMs: 15000);
         }
 
         /// <summary>Whether the scheduled task is registered.</summary>
         public static bool IsScheduled()
         {
-            string args = string.Format(StringTable.LookupString289(), TAG);
+            string args = string.Format(StringTable.LookupString289(), TaskName);
             string output = ProcessRunner.RunAndCapture(StringTable.LookupString283(), args, timeoutMs: 10000);
-            return output.IndexOf(TAG, StringComparison.OrdinalIgnoreCase) >= 0;
+            return output.IndexOf(TaskName, StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         /// <summary>A description of the scheduled task; null when it is not registered.</summary>
         public static string GetScheduleDescription()
         {
-            string args = string.Format(StringTable.LookupString290(), TAG);
+            string args = string.Format(StringTable.LookupString290(), TaskName);
             string output = ProcessRunner.RunAndCapture(StringTable.LookupString283(), args, timeoutMs: 10000);
-            if (output.IndexOf(TAG, StringComparison.OrdinalIgnoreCase) < 0)
+            if (output.IndexOf(TaskName, StringComparison.OrdinalIgnoreCase) < 0)
                 return null;
 
             string nextRun = ExtractSchtasksValue(output, StringTable.LookupString291());
@@ -328,7 +328,7 @@ namespace NorraTia
         /// <summary>The task's next run time.</summary>
         public static string GetNextRunTime()
         {
-            string args = string.Format(StringTable.LookupString290(), TAG);
+            string args = string.Format(StringTable.LookupString290(), TaskName);
             string output = ProcessRunner.RunAndCapture(StringTable.LookupString283(), args, timeoutMs: 10000);
             return ExtractSchtasksValue(output, StringTable.LookupString294());
         }
@@ -336,7 +336,7 @@ namespace NorraTia
         /// <summary>The task's last run time.</summary>
         public static string GetLastRunTime()
         {
-            string args = string.Format(StringTable.LookupString290(), TAG);
+            string args = string.Format(StringTable.LookupString290(), TaskName);
             string output = ProcessRunner.RunAndCapture(StringTable.LookupString283(), args, timeoutMs: 10000);
             return ExtractSchtasksValue(output, StringTable.LookupString300());
         }
