@@ -225,7 +225,7 @@ namespace NorraTia.App.Views
             int    securityBad     = 0;
             int    securityWarn    = 0;
             int    securityTotal   = 0;
-            bool   canceled       = false;
+            bool   canceled        = false;
 
             await RunAsync("Running the tune-up", token =>
             {
